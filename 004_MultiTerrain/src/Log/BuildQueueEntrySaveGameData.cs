@@ -1,0 +1,8 @@
+namespace MultiTerrain.Log
+{
+    public class BuildQueueEntrySaveGameData
+    {
+        public string SettingsName;
+        public int AmountBuilt;
+    }
+}

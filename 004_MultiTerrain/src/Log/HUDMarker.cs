@@ -1,0 +1,19 @@
+using Microsoft.Xna.Framework;
+using MultiTerrain.Areas;
+using MultiTerrain.Pieces;
+using MultiTerrain.Render;
+
+namespace MultiTerrain.Log
+{
+    class HUDMarker
+    {
+        public HUDMarker(Vector3 position, IngameHUDIconType type)
+        {
+            Position = position;
+            IngameHUDIconType = type;
+        }
+
+        public Vector3 Position { get; set; }
+        public IngameHUDIconType IngameHUDIconType {get; set;}
+    }
+}

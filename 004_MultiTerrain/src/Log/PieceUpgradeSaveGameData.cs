@@ -1,0 +1,7 @@
+namespace MultiTerrain.Log
+{
+    public class PieceUpgradeSaveGameData
+    {
+        public string SettingsNames;
+    }
+}

@@ -1,0 +1,9 @@
+using MultiTerrain.Render;
+
+namespace MultiTerrain.Log
+{
+    public class RaceSaveGameData
+    {
+        public Race Colour;
+    }
+}

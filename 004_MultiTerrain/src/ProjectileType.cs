@@ -1,0 +1,14 @@
+namespace MultiTerrain
+{
+	#region Projectile Data and Types
+	public enum ProjectileType
+	{
+		Bullet,
+		Missile,
+		Shell,
+		Plasma,
+		Flame
+	};
+	#endregion
+
+}
