@@ -12,7 +12,6 @@ using Jitter.Collision.Shapes;
 using Jitter.Dynamics;
 using Jitter.LinearMath;
 using Jitter;
-using QuanevikCraftEngine.Game;
 
 using MultiTerrain.Log;
 
@@ -321,7 +320,7 @@ namespace MultiTerrain
 
 			// Play explosion sounds, one more for each size step
 			Vector3 dist = pos - this._earPosition;
-			float baseVolume = QuanevikCraftEngine.Sound.SoundManager.Instance().SfxVolume();
+			float baseVolume = TomlinCraftEngine.Sound.SoundManager.Instance().SfxVolume();
 
 			if (dist.Length() > 0)
 			{
@@ -590,7 +589,7 @@ namespace MultiTerrain
 		internal void PlayBodyHitSound(Microsoft.Xna.Framework.Vector3 pos)
 		{
 			Vector3 dist = pos - this._earPosition;
-			float baseVolume = QuanevikCraftEngine.Sound.SoundManager.Instance().SfxVolume();
+			float baseVolume = TomlinCraftEngine.Sound.SoundManager.Instance().SfxVolume();
 
 			if (dist.Length() > 0)
 			{
@@ -612,7 +611,7 @@ namespace MultiTerrain
 		internal void PlayGunFireSound(Microsoft.Xna.Framework.Vector3 pos, ProjectileType pt)
 		{
 			Vector3 dist = pos - this._earPosition;
-			float baseVolume = QuanevikCraftEngine.Sound.SoundManager.Instance().SfxVolume();
+			float baseVolume = TomlinCraftEngine.Sound.SoundManager.Instance().SfxVolume();
 
 			if (dist.Length() > 0)
 			{

@@ -7,7 +7,8 @@ namespace MultiTerrain
 		Missile,
 		Shell,
 		Plasma,
-		Flame
+		Flame,
+		Grenade
 	};
 	#endregion
 

@@ -12,12 +12,12 @@ namespace TerrainTest
         /// </summary>
         static void Main(string[] args)
         {
-            var gamerServices = UseGamerServices.TryFetchGamerServices;
+            var gamerServices = UseGamerServices.Use;
             foreach (var arg in args)
             {
                 if (arg == "-nogamer")
                 {
-                    gamerServices = UseGamerServices.DontFetchGamerServices;
+                    gamerServices = UseGamerServices.DoNotUse;
                 }
             }
             if (System.Diagnostics.Debugger.IsAttached)

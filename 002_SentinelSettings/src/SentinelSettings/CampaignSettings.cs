@@ -17,7 +17,7 @@ namespace SentinelSettings
 
         public enum GameMode
         {
-            Campaign, Survival, Arena,
+            Campaign, Survival, Arena, Skirmish, Versus,
         }
 
         public class MapDefinition

@@ -36,6 +36,20 @@ namespace SentinelSettings
             qb_start, QuickbattleTinyMap, QuickbattleSmallMap, QuickbattleMediumMap,
             QuickbattleLargeMap, QuickbattleForestMap, QuickbattleMountainMap, qb_end,
             ArcadeCampaign, SurvivalLevel1, ArenaLevel1, ArenaLevel2,
+            Menu_Main, Continue, Exit, ExitGame, Options, Controller, Credits, Credits_ScrollUp, Backout,
+            ChooseCampaign, NewCampaign, ShowNewCampaign, ChooseNewCampaign, ChooseMultiplayer,
+            ChooseMaleCampaign, ChooseFemaleCampaign, CampaignMission,
+            Settings_Campaign_1_Tutorial, Settings_Campaign_2_Main, Settings_Quickstart_Standard, Settings_Arcade_Saga,
+            ResumeTutorial, ResumeQuickstart, ResumeArcade,
+            Settings_Campaign_Mission_1_Pendaja_Orbitals, Settings_Campaign_Mission_2_Flyer_Nest,
+            Settings_Campaign_Mission_3_Capture_and_Hold, Settings_Campaign_Mission_4_The_Long_March,
+            Settings_Campaign_Mission_10_Into_the_Storm, Settings_Campaign_Mission_11_Phantom_Menace,
+            Settings_Campaign_Mission_12_Cross_Current, Settings_Campaign_Mission_13_Hit_and_Run,
+            Settings_Campaign_Mission_14_Take_The_Citadel, Settings_Campaign_Mission_15_Fuel_Depot,
+            Settings_Campaign_Mission_16_Archaeological_Dig, Settings_Campaign_Mission_17_Enclave_of_Ghosts,
+            Settings_Campaign_Mission_30_Scar_The_Eleventh_Hour,
+            Settings_Quickstart_OuterRim, Settings_Quickstart_Battlezone, Settings_Arcade_Levels,
+            Sequence_Max,
         }
 
         public class MenuOption

@@ -48,7 +48,7 @@ namespace SentinelSettings
 
             public enum ControlElementToHighlight
             {
-                BuildQueueControl, Map, EndTurn,
+                BuildQueueControl, Map, EndTurn, FullGui,
             }
 
             public enum Trigger
@@ -57,6 +57,7 @@ namespace SentinelSettings
                 ActorDied, NotSelectedCount,
                 SelectedNoMoves, ReinforcementsAvailable, DeployingReinforcement,
                 MapNotActive, Attacking,
+                NewStageOnButtonPress, AlreadyStarted, NewStageOnceFlagAvailable,
             }
 
             public class CameraSettings
@@ -78,6 +79,7 @@ namespace SentinelSettings
                 public enum ActionType
                 {
                     LookAt, SnapTo, SnapToAndLookAt, MoveToAndLookAt,
+                    CameraMove, SetThenFollow, SetOnThenMove, SetCamera,
                 }
             }
         }

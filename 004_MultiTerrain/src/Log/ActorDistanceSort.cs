@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using QuanevikCraftEngine;
 using MultiTerrain.Render;
 
 namespace MultiTerrain.Log
@@ -26,7 +25,7 @@ namespace MultiTerrain.Log
             var ly = y.Position - _origin.Position;
             switch (_selectionType)
             {
-                case TargetSelectionType.Nearest:
+                case TargetSelectionType.Closest:
                     // Squared lengths sort in the same order as true distances and need no square
                     // root.
                     return lx.LengthSquared().CompareTo(ly.LengthSquared());

@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework;
 using Jitter.Collision;
 using MultiTerrain.PhysicsObjects.Vehicle;
 using Microsoft.Xna.Framework.Content;
-using MultiTerrain.Render.Weapon;
+using static MultiTerrain.Render.Weapon;
 
 namespace MultiTerrain.Log
 {
@@ -614,7 +614,7 @@ namespace MultiTerrain.Log
             LeftRightRotation = 0,
             Name = null,
             Position = Vector2.Zero,
-            Race = Race.Red,
+            Race = MultiTerrain.Render.Race.Red,
             Sentinel = null,
             Type = ActorType.DebrisSplinter,
             WantsDebris = false,

@@ -4,7 +4,6 @@
  * inactive does not count towards the lifetime.
  */
 using System;
-using QuanevikCraftEngine;
 using Microsoft.Xna.Framework;
 
 namespace MultiTerrain.Log

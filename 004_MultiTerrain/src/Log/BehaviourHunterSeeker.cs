@@ -353,7 +353,7 @@ namespace MultiTerrain.Log
             bool ret = true;
             if (subject == this._currentTarget)
             {
-                if (e == Actor.Events.Deleted)
+                if (e == Actor.Events.AboutToBeRemoved)
                 {
                     this._currentTarget = null;
                     ret = false;

@@ -174,7 +174,7 @@ namespace MultiTerrain.Log
         {
             bool getNextNotification = true;
 
-            if (e == Actor.Events.RemovedFromGame)
+            if (e == Actor.Events.AboutToBeRemoved)
             {
                 getNextNotification = false;
                 //our actor gone

@@ -1,6 +1,4 @@
 using Microsoft.Xna.Framework;
-using MultiTerrain.Areas;
-using MultiTerrain.Pieces;
 using MultiTerrain.Render;
 
 namespace MultiTerrain.Log

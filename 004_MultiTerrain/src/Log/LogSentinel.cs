@@ -129,10 +129,10 @@ namespace MultiTerrain.Log
                 minArmRange = MathHelper.Min(minArmRange, _rightArm.Range);
                 maxArmRange = MathHelper.Max(maxArmRange, _rightArm.Range);
             }
-            _closeWithEnemiesRange[(int)ClosingDistanceType.CtEnemyAttacked] = maxArmRange;
-            _closeWithEnemiesRange[(int)ClosingDistanceType.CtEnemyInRange] = minArmRange;
-            _closeWithEnemiesRange[(int)ClosingDistanceType.CtEnemyVisible] = minArmRange * 0.5f;
-            _closeWithEnemiesRange[(int)ClosingDistanceType.CtEnemyFound] = minArmRange * 0.25f;
+            _closeWithEnemiesRange[(int)ClosingDistanceType.MaximumSingleWeapon] = maxArmRange;
+            _closeWithEnemiesRange[(int)ClosingDistanceType.MaximumAllWeapons] = minArmRange;
+            _closeWithEnemiesRange[(int)ClosingDistanceType.FiftyPercentMaxAllWeapons] = minArmRange * 0.5f;
+            _closeWithEnemiesRange[(int)ClosingDistanceType.TwentyFivePercentMaxAllWeapons] = minArmRange * 0.25f;
         }
 
         private float[] _closeWithEnemiesRange;

@@ -4,6 +4,6 @@ namespace MultiTerrain.Log
 {
     public class RaceSaveGameData
     {
-        public Race Colour;
+        public MultiTerrain.Render.Race Colour;
     }
 }

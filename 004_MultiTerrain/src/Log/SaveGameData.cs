@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MultiTerrain.Areas;
 using MultiTerrain.Render;
 using System.Xml.Serialization;
 namespace MultiTerrain.Log
@@ -24,7 +23,7 @@ namespace MultiTerrain.Log
         public string MapSettings;
         public List<RaceSaveGameData> Race;
         public int WhosTurn { get; set; }
-        internal RaceSaveGameData matchRace(Race colour)
+        internal RaceSaveGameData matchRace(MultiTerrain.Render.Race colour)
         {
             foreach (RaceSaveGameData race in Race)
                 if (race.Colour == colour)

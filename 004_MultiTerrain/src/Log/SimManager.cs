@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Content;
 using System.Xml.Serialization;
 using Microsoft.Xna.Framework.GamerServices;
 using Jitter.Dynamics;
-using Jitter.Dynamics.Constraints.SingleBody;
 using Jitter.Dynamics.Constraints;
 using Jitter;
 using Jitter.Collision;
@@ -1028,7 +1027,7 @@ namespace MultiTerrain.Log
             return rc;
         }
 
-        public IEnumerable<Race> Races
+        public List<Race> Races
         {
             get { return _races; }
         }

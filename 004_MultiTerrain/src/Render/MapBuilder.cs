@@ -1,6 +1,5 @@
 #region Using Statements
 using Microsoft.Xna.Framework;
-using Jitter.DataStructures;
 using Microsoft.Xna.Framework.Graphics;
 #endregion
 
@@ -103,6 +102,7 @@ namespace MultiTerrain.Render
 		Passive,
 		Sentinel,
 		PassiveGoActive,
+		All,
 		MAX
 	};
 

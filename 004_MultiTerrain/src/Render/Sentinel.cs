@@ -12,9 +12,6 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using QuanevikCraftEngine;
-using MultiTerrain.Scripts;
-using MultiTerrain.Sentinels;
 
 namespace MultiTerrain.Render
 {

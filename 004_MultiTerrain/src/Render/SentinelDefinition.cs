@@ -3,8 +3,7 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using MultiTerrain.Scripts;
-using JalreVioEngine;
+using TomlinCraftEngine;
 
 #endregion
 

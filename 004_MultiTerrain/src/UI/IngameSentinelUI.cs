@@ -767,7 +767,7 @@ namespace MultiTerrain.UI
             LogSentinel sentinel = subject as LogSentinel;
             if (sentinel == _sentinel)
             {
-                if (e == Actor.Events.Dying)
+                if (e == Actor.Events.AboutToBeRemoved)
                 {
                     _sentinel = null;
                     return false;

@@ -38,7 +38,7 @@ namespace TerrainTest.Gui
 					sgd.InMenus			= true;
 					sgd.VoiceOverStage	= 0;
 
-					StorageManager.Instance().persistGame( sgd, StorageManager.SaveType.AutoCheckpoint );
+					StorageManager.Instance().persistGame( sgd, StorageManager.SaveType.Autosave );
 				}
 			}
 
@@ -100,12 +100,16 @@ namespace TerrainTest.Gui
 			switch ( _flow )
 			{
 			case MenuSettings.FlowControl.Settings_Campaign_1_Tutorial:
+			case MenuSettings.FlowControl.NewCampaign:
 				_campaign		= new Campaign( "Campaigns/Tutorial", content, _sequencer.Game() );
 				break;
 			case MenuSettings.FlowControl.Settings_Campaign_2_Main:
+			case MenuSettings.FlowControl.ChooseMaleCampaign:
+			case MenuSettings.FlowControl.ChooseFemaleCampaign:
 				_campaign		= new Campaign( "Campaigns/Main", content, _sequencer.Game() );
 				break;
 			case MenuSettings.FlowControl.Settings_Quickstart_Standard:
+			case MenuSettings.FlowControl.ChooseMultiplayer:
 				_campaign		= new Campaign( "Campaigns/Quickbattle", content, _sequencer.Game() );
 				break;
 			case MenuSettings.FlowControl.Settings_Arcade_Saga:
@@ -122,6 +126,7 @@ namespace TerrainTest.Gui
 			switch ( _flow )
 			{
 				case MenuSettings.FlowControl.Settings_Campaign_1_Tutorial:
+				case MenuSettings.FlowControl.NewCampaign:
 				case MenuSettings.FlowControl.ResumeTutorial:
 				case MenuSettings.FlowControl.Settings_Campaign_Mission_1_Pendaja_Orbitals:
 				case MenuSettings.FlowControl.Settings_Campaign_Mission_2_Flyer_Nest:
@@ -130,6 +135,8 @@ namespace TerrainTest.Gui
 					_settings		= content.Load<SequenceSettings>( "sequence/ChooseTutorialCampaignSequence" );
 					break;
 				case MenuSettings.FlowControl.Settings_Campaign_2_Main:
+				case MenuSettings.FlowControl.ChooseMaleCampaign:
+				case MenuSettings.FlowControl.ChooseFemaleCampaign:
 				case MenuSettings.FlowControl.Settings_Campaign_Mission_10_Into_the_Storm:
 				case MenuSettings.FlowControl.Settings_Campaign_Mission_11_Phantom_Menace:
 				case MenuSettings.FlowControl.Settings_Campaign_Mission_12_Cross_Current:
@@ -141,6 +148,7 @@ namespace TerrainTest.Gui
 					_settings		= content.Load<SequenceSettings>( "sequence/ChooseMainCampaignSequence" );
 					break;
 				case MenuSettings.FlowControl.Settings_Quickstart_Standard:
+				case MenuSettings.FlowControl.ChooseMultiplayer:
 				case MenuSettings.FlowControl.ResumeQuickstart:
 				case MenuSettings.FlowControl.Settings_Quickstart_OuterRim:
 				case MenuSettings.FlowControl.Settings_Quickstart_Battlezone:
@@ -228,12 +236,20 @@ namespace TerrainTest.Gui
 				return new IngameSequence( MenuSettings.FlowControl.Settings_Campaign_Mission_15_Fuel_Depot, _campaign );
 			case MenuSettings.FlowControl.Settings_Campaign_Mission_16_Archaeological_Dig:
 				return new IngameSequence( MenuSettings.FlowControl.Settings_Campaign_Mission_16_Archaeological_Dig, _campaign );
+			case MenuSettings.FlowControl.Settings_Campaign_Mission_17_Enclave_of_Ghosts:
+				return new IngameSequence( MenuSettings.FlowControl.Settings_Campaign_Mission_17_Enclave_of_Ghosts, _campaign );
 			case MenuSettings.FlowControl.Settings_Campaign_Mission_30_Scar_The_Eleventh_Hour:
 				return new IngameSequence( MenuSettings.FlowControl.Settings_Campaign_Mission_30_Scar_The_Eleventh_Hour, _campaign );
 			case MenuSettings.FlowControl.Settings_Arcade_Levels:
 				return new IngameSequence( MenuSettings.FlowControl.Settings_Arcade_Levels, _campaign );
 			case MenuSettings.FlowControl.ResumeArcade:
 				return new IngameSequence( MenuSettings.FlowControl.ResumeArcade, _campaign );
+			case MenuSettings.FlowControl.ResumeQuickstart:
+				return new IngameSequence( MenuSettings.FlowControl.ResumeQuickstart, _campaign );
+			case MenuSettings.FlowControl.Settings_Quickstart_OuterRim:
+				return new IngameSequence( MenuSettings.FlowControl.Settings_Quickstart_OuterRim, _campaign );
+			case MenuSettings.FlowControl.Settings_Quickstart_Battlezone:
+				return new IngameSequence( MenuSettings.FlowControl.Settings_Quickstart_Battlezone, _campaign );
 
 			case MenuSettings.FlowControl.Credits_ScrollUp:
 				return new ShowCreditsSequence();

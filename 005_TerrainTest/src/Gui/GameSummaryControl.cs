@@ -8,7 +8,6 @@ using MultiTerrain.Render;
 using MultiTerrain.Log;
 using SentinelSettings;
 using Microsoft.Xna.Framework.Input;
-using TomlinCraftEngine.Graphics;
 namespace TerrainTest.Gui
 {
    /// <summary>
@@ -147,15 +146,15 @@ namespace TerrainTest.Gui
                tempLocation.Y += sizeUnit.Y * 2;
 
                spriteBatch.DrawString(_font, @"Small Tanks Destroyed", tempLocation, Color.Orange);
-               spriteBatch.DrawString(_font, string.Format("{0}", _simulation.LocalPlayerRace().Stats.sentinelKills(BodyType.Pod)),
+               spriteBatch.DrawString(_font, string.Format("{0}", _simulation.LocalPlayerRace().Stats.sentinelKills(BodyType.SmallTank)),
                   new Vector2(tempLocation.X + sizeUnit.X, tempLocation.Y), Color.Orange);
                tempLocation.Y += sizeUnit.Y * 1.25f;
                spriteBatch.DrawString(_font, @"Medium Tanks Destroyed", tempLocation, Color.Orange);
-               spriteBatch.DrawString(_font, string.Format("{0}", _simulation.LocalPlayerRace().Stats.sentinelKills(BodyType.Medium)),
+               spriteBatch.DrawString(_font, string.Format("{0}", _simulation.LocalPlayerRace().Stats.sentinelKills(BodyType.MediumTank)),
                   new Vector2(tempLocation.X + sizeUnit.X, tempLocation.Y), Color.Orange);
                tempLocation.Y += sizeUnit.Y * 1.25f;
                spriteBatch.DrawString(_font, @"Hover Tanks Destroyed", tempLocation, Color.Orange);
-               spriteBatch.DrawString(_font, string.Format("{0}", _simulation.LocalPlayerRace().Stats.sentinelKills(BodyType.Hover)),
+               spriteBatch.DrawString(_font, string.Format("{0}", _simulation.LocalPlayerRace().Stats.sentinelKills(BodyType.HoverTank)),
                   new Vector2(tempLocation.X + sizeUnit.X, tempLocation.Y), Color.Orange);
                tempLocation.Y += sizeUnit.Y * 1.25f;
                break;
@@ -298,7 +297,7 @@ namespace TerrainTest.Gui
          _iconLocation.Y = _summaryComponents.Last()._position.Y + _font.MeasureString("Wj").Y * 1.5f;
          _currentSelection = 0;
          _mode = Mode.SelectPiece;
-         if (_simulation.Winner.PlayerType == PlayerType.Human)
+         if (_simulation.Winner.PlayerType == PlayerType.HUMAN)
          {
             TomlinCraftEngine.Sound.SoundManager.Instance().PlaySpecialMusicTrack(@"fanfare", false);
          }

@@ -6,10 +6,7 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Gui;
 using Microsoft.Xna.Framework.Input;
-using OuterRim;
-using TomlinCraftSettings;
 using Microsoft.Xna.Framework.GamerServices;
-using TomlinCraftSound;
 namespace TerrainTest.Gui
 {
     /// <summary>

@@ -7,8 +7,8 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
-using QuanevikCraftEngine.Common;
-using QuanevikCraftEngine.Sound;
+using TomlinCraftEngine.Common;
+using TomlinCraftEngine.Sound;
 using TerrainTest.Log;
 using MultiTerrain.Render;
 

@@ -173,7 +173,7 @@ namespace TerrainTest.Gui
 			_voiceOverScript = string.Empty;
 			
 			_voiceOverScript = setCampaignMapOnFlow(content);
-			_cameraType = SentinelSettings.VoiceOverSettings.CameraType.Inside;
+			_cameraType = SentinelSettings.VoiceOverSettings.CameraType.Sentinel1stPerson;
 
 			_inputState = new InputState();
 
@@ -251,11 +251,11 @@ namespace TerrainTest.Gui
 			Vector3 cameraUpVector =
 				Vector3.Transform(cameraOriginalUpDirection, cameraRotation);
 
-			if (_cameraType != SentinelSettings.VoiceOverSettings.CameraType.None &&
+			if (_cameraType != SentinelSettings.VoiceOverSettings.CameraType.Free &&
 			    _simulation.LocalPlayerSentinel != null)
 			{
 				var lookAt = (100 * cameraLookAtVector) + _simulation.LocalPlayerSentinel.TopPosition;
-				_simulation.LocalPlayerSentinel.SetArmUpDownRotation(lookAt, LogSentinel.SetAngularComponent.All);
+				_simulation.LocalPlayerSentinel.SetArmUpDownRotation(lookAt, LogSentinel.SetAngularComponent.SetAngularComponent);
 			}
 
 			// Construct the view matrix
@@ -430,8 +430,8 @@ namespace TerrainTest.Gui
 
 			if (!_cameraScriptControlled)
 			{
-				if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Inside ||
-				    _cameraType == SentinelSettings.VoiceOverSettings.CameraType.Car)
+				if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Sentinel1stPerson ||
+				    _cameraType == SentinelSettings.VoiceOverSettings.CameraType.Sentinel3rdPerson)
 				{
 					var cameraRotation = Matrix.CreateRotationY(leftrightRot);
 					var insideCameraPosition = new Vector3(0, 1.5f, -7f);
@@ -481,8 +481,8 @@ namespace TerrainTest.Gui
 
 			if (!_cameraScriptControlled)
 			{
-				if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Inside ||
-				    _cameraType == SentinelSettings.VoiceOverSettings.CameraType.Car)
+				if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Sentinel1stPerson ||
+				    _cameraType == SentinelSettings.VoiceOverSettings.CameraType.Sentinel3rdPerson)
 				{
 					if (_sentinelUI.SentinelAlive) 
 					{
@@ -490,7 +490,7 @@ namespace TerrainTest.Gui
 					} 
 					else 
 					{
-						_cameraType = SentinelSettings.VoiceOverSettings.CameraType.None;
+						_cameraType = SentinelSettings.VoiceOverSettings.CameraType.Free;
 					}
 				}
 			}
@@ -546,6 +546,7 @@ namespace TerrainTest.Gui
 			// Pass the original scene image in as a texture, so the pixel
 			// shader can blend the two images.
 			_device.Textures[1] = _sceneRenderTarget;
+			bloomCombineParams["BaseTexture"].SetValue(_sceneRenderTarget);
 
 			var vp = _device.Viewport;
 
@@ -585,14 +586,14 @@ namespace TerrainTest.Gui
 			}
 
 			if (_inputState.IsKeyPressed (Keys.F1, null, out playerIndex)) {
-				_cameraType = SentinelSettings.VoiceOverSettings.CameraType.Inside;
+				_cameraType = SentinelSettings.VoiceOverSettings.CameraType.Sentinel1stPerson;
 			} else if (_inputState.IsKeyPressed (Keys.F2, null, out playerIndex)) {
-				_cameraType =  SentinelSettings.VoiceOverSettings.CameraType.None;
+				_cameraType =  SentinelSettings.VoiceOverSettings.CameraType.Free;
 			} else if (_inputState.IsKeyPressed(Keys.F3, null, out playerIndex)) {
-				_cameraType =  SentinelSettings.VoiceOverSettings.CameraType.Car;
+				_cameraType =  SentinelSettings.VoiceOverSettings.CameraType.Sentinel3rdPerson;
 			}
 
-			if (_cameraType ==  SentinelSettings.VoiceOverSettings.CameraType.None)
+			if (_cameraType ==  SentinelSettings.VoiceOverSettings.CameraType.Free)
 			{
 				_simulation.HideLocalPlayer = false;
 				ProcessInputFreeCamera(amount);
@@ -608,7 +609,7 @@ namespace TerrainTest.Gui
 			
 			Mouse.SetPosition(_device.Viewport.Width/2,_device.Viewport.Height/2);
 
-			if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Inside) 
+			if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Sentinel1stPerson) 
 			{
 				_simulation.HideLocalPlayer = true;
 				SetCameraBasedOnSentinel();
@@ -619,7 +620,7 @@ namespace TerrainTest.Gui
 					_nextUpdateHitPosition = gameTime.TotalGameTime + TimeSpan.FromMilliseconds(UpdateHitDelayMilliseconds);
 				}
 			}
-			else if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Car)
+			else if (_cameraType == SentinelSettings.VoiceOverSettings.CameraType.Sentinel3rdPerson)
 			{
 				_simulation.HideLocalPlayer = false;
 				cameraPosition = _simulation.LocalPlayerPosition();
@@ -789,7 +790,7 @@ namespace TerrainTest.Gui
 			_campaign.Simulation.TurnOffGunsAndAI ();
 			_campaign.Simulation.Update(gameTime, cameraPosition);
 
-			_cameraType = SentinelSettings.VoiceOverSettings.CameraType.None;
+			_cameraType = SentinelSettings.VoiceOverSettings.CameraType.Free;
 
 			deactivateVibration = true;
 
@@ -831,8 +832,8 @@ namespace TerrainTest.Gui
 			{
 				_voiceOverControl.ProcessGamePadState(gameTime, currentState, _previousState);
 			
-				if (_voiceOverControl.ManipulateCamera(gameTime, out _cameraType, 
-					out cameraPosition, out leftrightRot, out updownRot))
+				if (_voiceOverControl.ManipulateCamera(gameTime, ref _cameraType, 
+					ref cameraPosition, ref leftrightRot, ref updownRot))
 				{
 					_cameraScriptControlled = true;
 					UpdateViewMatrix(UpdateLogSentinelHitPosition.DoNotUpdateHitPosition);

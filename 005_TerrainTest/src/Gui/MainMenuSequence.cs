@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Content;
 using SentinelSettings;
 using Gui;
 using Microsoft.Xna.Framework.Input;
-using TomlinCraftSettings;
 
 namespace TerrainTest.Gui
 {

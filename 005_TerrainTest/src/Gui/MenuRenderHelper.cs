@@ -17,7 +17,7 @@ using SentinelSettings;
 using Gui;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Audio;
-using QuanevikCraftEngine.Sound;
+using TomlinCraftEngine.Sound;
 using Microsoft.Xna.Framework.GamerServices;
 using StackRen;
 using MultiTerrain.Log;
@@ -396,13 +396,13 @@ namespace TerrainTest.Gui
                 // at 0 and row 2 at 150·sin(π/2) = 150.
                 switch (_settings.Shape)
                 {
-                    case MenuSettings.DisplayShape.DisplayRight:
+                    case MenuSettings.DisplayShape.RightAligned:
                         position.X = _device.Viewport.TitleSafeArea.Right - size.X;
                         break;
-                    case MenuSettings.DisplayShape.DisplayCenter:
+                    case MenuSettings.DisplayShape.CentreAligned:
                         position.X = _device.Viewport.TitleSafeArea.Center.X - size.X * 0.5f;
                         break;
-                    case MenuSettings.DisplayShape.DisplayCircle:
+                    case MenuSettings.DisplayShape.Curved:
                         position.X = 150 * (float)Math.Sin (MathHelper.Lerp(0, (float)Math.PI, ((float)n)/_settings.Option.Count));
                         break;
                 }

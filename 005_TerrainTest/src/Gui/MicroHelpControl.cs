@@ -5,7 +5,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.GamerServices;
-using StackRenderer;
 
 namespace TerrainTest.Gui
 {
@@ -75,6 +74,23 @@ namespace TerrainTest.Gui
         {
             get { return _position; }
             set { _position = value; }
+        }
+
+        public MicroHelpControl MicroHelp
+        {
+            get { return this; }
+            set { /* the help control is its own help */ }
+        }
+
+        public void ProcessClick(GameTime gameTime, Vector2 position)
+        {
+            // do nothing
+        }
+
+        public IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous)
+        {
+            // the help never takes the focus
+            return this;
         }
 
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch)

@@ -5,9 +5,8 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
-using QuanevikCraftEngine.Common;
-using QuanevikCraftEngine.Sound;
-using QuanevikCraftEngine.Data;
+using TomlinCraftEngine.Common;
+using TomlinCraftEngine.Sound;
 
 namespace TerrainTest.Gui
 {
@@ -65,8 +64,8 @@ namespace TerrainTest.Gui
 
 		public void Draw(GameTime gameTime, SpriteBatch spriteBatch)
 		{
-			float sfx = QuanevikCraftEngine.Sound.SoundManager.Instance().SfxVolume();
-			float music = QuanevikCraftEngine.Sound.SoundManager.Instance().MusicVolume();
+			float sfx = TomlinCraftEngine.Sound.SoundManager.Instance().SfxVolume();
+			float music = TomlinCraftEngine.Sound.SoundManager.Instance().MusicVolume();
 
 			string sfxString = "Sound FX Volume";
 			Vector2 labelMeasure = _font.MeasureString(sfxString);

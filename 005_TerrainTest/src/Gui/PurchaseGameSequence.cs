@@ -1,4 +1,3 @@
-using StackRen.forms;
 using SentinelSettings;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
@@ -6,7 +5,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Gui;
 using Microsoft.Xna.Framework.Content;
-using QuanevikCraftEngine.Common;
+using TomlinCraftEngine.Common;
 
 namespace TerrainTest.Gui
 {

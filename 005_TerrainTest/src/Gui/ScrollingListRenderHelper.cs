@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
 using MultiTerrain.Render;
-using TomlinCraftEngine.Graphics;
 using TomlinCraftEngine.Common;
 
 namespace TerrainTest.Gui

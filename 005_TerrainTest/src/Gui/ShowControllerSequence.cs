@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using StackRen.forms;
 using SentinelSettings;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Gui;
 using Microsoft.Xna.Framework.Content;
-using QuanevikCraftEngine.Debug;
 
 namespace TerrainTest.Gui
 {

@@ -1,14 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using StackRen.forms;
 using SentinelSettings;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework;
 using Gui;
 using Microsoft.Xna.Framework.Content;
-using ErrorReporting;
 
 namespace TerrainTest.Gui
 {

@@ -445,7 +445,7 @@ namespace TerrainTest.Gui
                             break;
                     }
 
-                    _sentinel.ResetArmUpDownRotation(LogSentinel.SetAngularComponent.LeftRightAndUpDown);
+                    _sentinel.ResetArmUpDownRotation(LogSentinel.SetAngularComponent.SetAngularComponent);
 
                     BuildSummaryComponents();
                     BuildBuildPointsComponents();
@@ -622,11 +622,11 @@ namespace TerrainTest.Gui
 
             _possibleUpgrades[2] = new List<ResearchTree.ResearchItem>(4);
             _possibleUpgradeTexture[2] = new List<Texture2D>(4);
-            AddPossibleUpgrades(_researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Torso), _possibleUpgrades[2], _possibleUpgradeTexture[2]);
+            AddPossibleUpgrades(_researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Body), _possibleUpgrades[2], _possibleUpgradeTexture[2]);
 
             _possibleUpgrades[3] = new List<ResearchTree.ResearchItem>(4);
             _possibleUpgradeTexture[3] = new List<Texture2D>(4);
-            AddPossibleUpgrades(_researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Body), _possibleUpgrades[3], _possibleUpgradeTexture[3]);
+            AddPossibleUpgrades(_researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Engine), _possibleUpgrades[3], _possibleUpgradeTexture[3]);
 
         }
 
@@ -806,7 +806,7 @@ namespace TerrainTest.Gui
         private void BuildTorsoStringBuilder(StringBuilder sb)
         {
             ActorDefinition actorDef = _sentinel.CreateActorDefinition(1.0f, 1.0f);
-            SetResearchItem((int)actorDef.Sentinel.TorsoType, _researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Torso), ref _currentItem, 2);
+            SetResearchItem((int)actorDef.Sentinel.TorsoType, _researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Body), ref _currentItem, 2);
 
             sb.AppendFormat("|(Color.DarkGray)|Current|(Color.LightGray)||\t||\t|{0}", _currentItem[2].Name);
             sb.AppendFormat("\n|(Color.DarkGray)|Max HP|(Color.LightGray)||\t||\t|{0}", actorDef.HP);
@@ -815,7 +815,7 @@ namespace TerrainTest.Gui
         private void BuildDriveStringBuilder(StringBuilder sb)
         {
             ActorDefinition actorDef = _sentinel.CreateActorDefinition(1.0f, 1.0f);
-            SetResearchItem((int)actorDef.Sentinel.BodyType, _researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Body), ref _currentItem, 3);
+            SetResearchItem((int)actorDef.Sentinel.BodyType, _researchTree.TreeForResearchType(ResearchTree.ResearchItem.ResearchType.Engine), ref _currentItem, 3);
             sb.AppendFormat("|(Color.DarkGray)|Current|(Color.LightGray)||\t||\t|{0}", _currentItem[3].Name);
             sb.AppendFormat("\n|(Color.DarkGray)|Weight|(Color.LightGray)||\t||\t|{0}", _sentinel.Body.Mass);
             sb.AppendFormat("\n|(Color.DarkGray)|Size|(Color.LightGray)||\t||\t|{0}", _sentinel.Body.Shape.BoundingBox.Max.X);

@@ -12,7 +12,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Input;
-using JalreVioEngine.Sound;
+using TomlinCraftEngine.Sound;
 using Microsoft.Xna.Framework.Audio;
 using SentinelSettings;
 

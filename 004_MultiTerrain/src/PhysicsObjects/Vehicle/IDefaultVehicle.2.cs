@@ -6,13 +6,10 @@ using Jitter.LinearMath;
 using MultiTerrain.Log;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Jitter.DataStructures;
 using Jitter.Dynamics.Constraints;
 using Microsoft.Xna.Framework.GamerServices;
 
 
-using Jitter.Dynamics.Constraints.SingleBody;
-using Jitter.Dynamics.Joints;
 using Microsoft.Xna.Framework.Input;
 #endregion
 
@@ -21,7 +18,7 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
 	/// <summary>
 	/// Interface to define the contract for a vehicle that is implementing a default physics management with inputs controls.
 	/// </summary>
-	interface IDefaultVehicle
+	partial interface IDefaultVehicle
 	{
 		/// <summary>
 		/// Used to control the vehicle, with a set of actions (each in the interval of 0 to 1), which are the accelerate and steering.
@@ -30,15 +27,6 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
 		/// <param name="steer">Represents how much to steer from 0 (not steering) to 1 (full steering)</param>
 		void SetInput( float accelerate, float steer );
 
-		/// <summary>
-		/// Unlock motion units, allowing the vehicle to be driven
-		/// </summary>
-		void UnlockMotionUnits();
-
-		/// <summary>
-		/// Lock the motion units, preventing the vehicle from driving
-		/// </summary>
-		void LockMotionUnits();
 	}
 
 }

@@ -5,7 +5,7 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
     /// <summary>
     /// Interface to allow motion control of the default vehicle.
     /// </summary>
-    public interface IDefaultVehicle
+    public partial interface IDefaultVehicle
     {
         /// <summary>
         /// Corrects the rigid body orientation based on a

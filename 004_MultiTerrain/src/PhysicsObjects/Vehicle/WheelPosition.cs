@@ -6,7 +6,6 @@ using Jitter.Collision;
 using Jitter.LinearMath;
 using Jitter.Dynamics;
 using Jitter.Collision.Shapes;
-using Jitter.Dynamics.Constraints.SingleBody;
 #endregion
 
 namespace MultiTerrain.PhysicsObjects.Vehicle
