@@ -3,13 +3,16 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Gui;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
+using SentinelSettings;
 using TerrainTest;
+using TerrainTest.Gui;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +29,11 @@ namespace Tests
         public static string StorageRoot { get; private set; }
 
         /// <summary>
+        /// The pad plugged into the running game as player one.
+        /// </summary>
+        public static VirtualPad Pad { get; private set; }
+
+        /// <summary>
         /// Starts the game over a fresh storage folder unless keepStorage is set (a restart). The
         /// script must run to its end, or, with expectExit, the game must end before it does.
         /// </summary>
@@ -38,6 +46,7 @@ namespace Tests
             }
             using (var game = new SentinelGame(gamerServices))
             {
+                Pad = new VirtualPad();
                 var runner = new ScriptRunner(game, script(game));
                 game.Components.Add(runner);
                 game.Run();
@@ -46,6 +55,34 @@ namespace Tests
                 Assert.True(runner.Finished != expectExit, expectExit ? "the game did not end" : "the game ended before the script did");
             }
             ((IList)typeof(GraphicsDevice).GetField("_disposeContexts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+        }
+
+        /// <summary>
+        /// From the start: through the title screen to the main menu.
+        /// </summary>
+        public static IEnumerable ToMainMenu(SentinelGame game)
+        {
+            yield return WaitFor(() => Sequence(game) is StartButtonSequence s && s.HasStarted());
+            yield return Press(Keys.Enter);
+            yield return WaitFor(() => Sequence(game) is MainMenuSequence s && s.HasStarted());
+        }
+
+        /// <summary>
+        /// Moves the highlight of the current screen's menu to the option with that flow and
+        /// chooses it with Enter.
+        /// </summary>
+        public static IEnumerable Choose(SentinelGame game, MenuSettings.FlowControl flow)
+        {
+            var menu = (MenuRenderHelper)Field(Sequence(game), "_menu");
+            var options = ((MenuSettings)Field(menu, "_settings")).Option;
+            int target = options.FindIndex(o => o.Flow == flow);
+            Assert.True(target >= 0, flow + " is not on the menu");
+            while (menu.CurrentSelection != target)
+            {
+                int from = menu.CurrentSelection;
+                yield return Hold(from < target ? Keys.Down : Keys.Up, () => menu.CurrentSelection != from);
+            }
+            yield return Press(Keys.Enter);
         }
 
         public static IGuiSequence Sequence(SentinelGame game)
@@ -58,11 +95,11 @@ namespace Tests
             return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
-        public static IEnumerable WaitFor(Func<bool> condition, int maxFrames = 1200)
+        public static IEnumerable WaitFor(Func<bool> condition, int maxFrames = 1200, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
         {
             for (int frame = 0; !condition(); frame++)
             {
-                Assert.True(frame < maxFrames, "timed out waiting");
+                Assert.True(frame < maxFrames, "timed out waiting at " + Path.GetFileName(file) + ":" + line);
                 yield return null;
             }
         }
@@ -87,10 +124,10 @@ namespace Tests
         /// <summary>
         /// Holds the key down until the condition holds, for inputs sampled only now and then.
         /// </summary>
-        public static IEnumerable Hold(Keys key, Func<bool> until)
+        public static IEnumerable Hold(Keys key, Func<bool> until, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
         {
             PushKey(key, true);
-            yield return WaitFor(until);
+            yield return WaitFor(until, 1200, file, line);
             PushKey(key, false);
             yield return Frames(3);
         }
@@ -139,6 +176,57 @@ namespace Tests
 
         [DllImport("libSDL2-2.0.so.0")]
         static extern int SDL_PushEvent(byte[] sdlEvent);
+
+        /// <summary>
+        /// A game controller made with SDL's virtual joystick, which MonoGame reads as a pad.
+        /// </summary>
+        public class VirtualPad
+        {
+            readonly IntPtr _joystick;
+
+            public VirtualPad()
+            {
+                var desc = new VirtualJoystickDesc { Version = 1, Type = 1, Axes = 6, Buttons = 15, ButtonMask = 0x7FFF, AxisMask = 0x3F,
+                    Name = Marshal.StringToHGlobalAnsi("Virtual pad") };
+                int index = SDL_JoystickAttachVirtualEx(ref desc);
+                Assert.True(index >= 0);
+                _joystick = SDL_JoystickOpen(index);
+            }
+
+            public IEnumerable Press(Buttons button)
+            {
+                Set(button, 1);
+                yield return Frames(3);
+                Set(button, 0);
+                yield return Frames(3);
+            }
+
+            public void Set(Buttons button, byte value)
+            {
+                int[] order = { (int)Buttons.A, (int)Buttons.B, (int)Buttons.X, (int)Buttons.Y, (int)Buttons.Back, (int)Buttons.BigButton,
+                    (int)Buttons.Start, (int)Buttons.LeftStick, (int)Buttons.RightStick, (int)Buttons.LeftShoulder, (int)Buttons.RightShoulder,
+                    (int)Buttons.DPadUp, (int)Buttons.DPadDown, (int)Buttons.DPadLeft, (int)Buttons.DPadRight };
+                SDL_JoystickSetVirtualButton(_joystick, Array.IndexOf(order, (int)button), value);
+                SDL_JoystickUpdate();
+            }
+
+            [StructLayout(LayoutKind.Sequential)]
+            struct VirtualJoystickDesc
+            {
+                public ushort Version, Type, Axes, Buttons, Hats, VendorId, ProductId, Padding;
+                public uint ButtonMask, AxisMask;
+                public IntPtr Name, UserData, Update, SetPlayerIndex, Rumble, RumbleTriggers, SetLed, SendEffect;
+            }
+
+            [DllImport("libSDL2-2.0.so.0")]
+            static extern int SDL_JoystickAttachVirtualEx(ref VirtualJoystickDesc desc);
+            [DllImport("libSDL2-2.0.so.0")]
+            static extern IntPtr SDL_JoystickOpen(int index);
+            [DllImport("libSDL2-2.0.so.0")]
+            static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
+            [DllImport("libSDL2-2.0.so.0")]
+            static extern void SDL_JoystickUpdate();
+        }
 
         /// <summary>
         /// Runs the script one step a frame, at the first Update after a Draw (a slow machine runs

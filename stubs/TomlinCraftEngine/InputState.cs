@@ -1,6 +1,7 @@
 // Stand-in for the maker's engine (TomlinCraftEngine.Common), which is not in the repository: a small
 // working replacement written from the game's calls. It keeps this and last frame's pad and keyboard
-// states; "pressed" means down now and up last frame, and a null player means any player.
+// states; "pressed" means released this frame after being down, as everywhere in the game (a screen
+// left on a press would pass the release on to the next), and a null player means any player.
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -39,7 +40,7 @@ namespace TomlinCraftEngine.Common
         public bool IsButtonPressed(Buttons button, PlayerIndex? controllingPlayer, out PlayerIndex playerIndex)
         {
             return AnyPlayer(controllingPlayer, out playerIndex,
-                i => _currentPad[i].IsButtonDown(button) && _previousPad[i].IsButtonUp(button));
+                i => _currentPad[i].IsButtonUp(button) && _previousPad[i].IsButtonDown(button));
         }
 
         public bool IsButtonDown(Buttons button, PlayerIndex? controllingPlayer, out PlayerIndex playerIndex)
@@ -53,7 +54,7 @@ namespace TomlinCraftEngine.Common
         public bool IsKeyPressed(Keys key, PlayerIndex? controllingPlayer, out PlayerIndex playerIndex)
         {
             playerIndex = controllingPlayer ?? PlayerIndex.One;
-            return _currentKeys.IsKeyDown(key) && _previousKeys.IsKeyUp(key);
+            return _currentKeys.IsKeyUp(key) && _previousKeys.IsKeyDown(key);
         }
 
         public bool IsKeyDown(Keys key, PlayerIndex? controllingPlayer, out PlayerIndex playerIndex)
