@@ -44,17 +44,25 @@ namespace Tests
                 StorageRoot = Path.Combine(Path.GetTempPath(), "terraintest-" + Guid.NewGuid().ToString("N"));
                 Environment.SetEnvironmentVariable("XNA_STORAGE_ROOT", StorageRoot);
             }
-            using (var game = new SentinelGame(gamerServices))
+            var runner = (ScriptRunner)null;
+            try
             {
-                Pad = new VirtualPad();
-                var runner = new ScriptRunner(game, script(game));
-                game.Components.Add(runner);
-                game.Run();
-                if (runner.Failure != null)
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(runner.Failure).Throw();
-                Assert.True(runner.Finished != expectExit, expectExit ? "the game did not end" : "the game ended before the script did");
+                using (var game = new SentinelGame(gamerServices))
+                {
+                    Pad = new VirtualPad();
+                    runner = new ScriptRunner(game, script(game));
+                    game.Components.Add(runner);
+                    game.Run();
+                }
             }
-            ((IList)typeof(GraphicsDevice).GetField("_disposeContexts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            finally
+            {
+                // The next game in this process would crash on the GL contexts MonoGame keeps to dispose.
+                ((IList)typeof(GraphicsDevice).GetField("_disposeContexts", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            }
+            if (runner.Failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(runner.Failure).Throw();
+            Assert.True(runner.Finished != expectExit, expectExit ? "the game did not end" : "the game ended before the script did");
         }
 
         /// <summary>

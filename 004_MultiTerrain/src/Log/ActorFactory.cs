@@ -466,6 +466,7 @@ namespace MultiTerrain.Log
                     BehaviourHunterSeeker bhs = new BehaviourHunterSeeker(a);
                     bhs.SortTarget = new ActorDistanceSort(AI.TargetSelection, a);
                     bhs.ClosingDistance = AI.ClosingDistance;
+                    bhs.RefreshValuesFromActor();
                     bhs.TargetSelectionType = AI.TargetSelection;
                     a.SetBehaviour(bhs);
                     b = bhs;

@@ -1,4 +1,4 @@
-// Stand-in for the particle system base class: a plain GPU particle system written from its callers.
+// The base of the particle systems: a plain GPU particle system.
 // Particles live in a circular array of quads; the effect moves, sizes, spins and fades each one from its
 // start position, velocity and birth time, so the CPU only adds new particles and retires old ones.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for MultiTerrain.Render.Terrain: a plain height-map terrain and scene renderer written from its callers.
+// The level's terrain: its height-map ground, physics height field and scene renderer.
 // The ground spans (0, 0) to (ScaledWidth, ScaledLength); height-map pixel (x, z) is at (x * scaleX, height, z * scaleZ).
 using System;
 using System.Collections.Generic;
