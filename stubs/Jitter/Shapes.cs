@@ -1,6 +1,7 @@
 // Stand-in for the Jitter physics engine's shapes: plain box, sphere, cylinder, compound and height-field
-// shapes written from the game's calls. Mass is volume times Density (1 unless set); inertia is about the
-// shape's origin. For contacts a cylinder counts as its box, except that it stands on the terrain on its rims.
+// shapes written from the game's calls. Mass is volume times Density (1 unless set), and at least 1 for a sphere,
+// so that a projectile's impulse is its speed; inertia is about the shape's origin. For contacts a cylinder counts
+// as its box, except that it stands on the terrain on its rims.
 using System;
 using System.Collections.Generic;
 using Jitter.LinearMath;
@@ -125,7 +126,7 @@ namespace Jitter.Collision.Shapes
 
         protected override void UpdateMass()
         {
-            Mass = 4f / 3f * (float)Math.PI * _radius * _radius * _radius * _density;
+            Mass = Math.Max(1f, 4f / 3f * (float)Math.PI * _radius * _radius * _radius * _density);
             float i = 0.4f * Mass * _radius * _radius;
             Inertia = Diagonal(i, i, i);
         }

@@ -92,7 +92,7 @@ namespace MultiTerrain.Particles
             if (_firstNew != _firstFree)
             {
                 Upload(_firstNew, _firstNew < _firstFree ? _firstFree : _settings.MaxParticles);
-                if (_firstFree < _firstNew)
+                if (0 < _firstFree && _firstFree < _firstNew)
                     Upload(0, _firstFree);
                 _firstNew = _firstFree;
             }

@@ -815,6 +815,7 @@ namespace TerrainTest.Gui
 				deactivateVibration = true;
 				return;
 			}
+			_cameraScriptControlled = false;
 
 			// upgrades now take precendence over voice overs...
 			if (!_chooseUpgradeControl.IsActive () && _campaign.Simulation.LocalPlayerRace().WantsUpgradeControl())
@@ -899,7 +900,13 @@ namespace TerrainTest.Gui
 			//audio stuff...
 			var volume = 0;
 			if (!String.IsNullOrEmpty(_voiceOverScript))
+			{
 				_voiceOverControl = new VoiceOverControl (_device, _terrain.Content, _simulation, _voiceOverScript, volume);
+				var safe = _device.Viewport.TitleSafeArea;
+				_microHelp = new MicroHelpControl (_device, _sharedContent, new Rectangle (safe.X, safe.Y, safe.Width, 2 * _smallFont.LineSpacing), null);
+				_microHelp.Font = _smallFont;
+				_voiceOverControl.MicroHelp = _microHelp;
+			}
 			
 			SetCameraBasedOnSentinel ();
 

@@ -149,17 +149,22 @@ namespace TerrainTest.Gui
 
                 // Each stage decides whether the simulation runs underneath the narration.
                 _simulation.Active = _settings.Script[_stage].SimulationActive;
+                setText(gameTime, _settings.Script[_stage].DisplayText);
             }
 
             _startRequired = false;
         }
 
         /// <summary>
-        /// Draws nothing itself; a FullGui highlight only adds 0.01 radians to _rotation per call,
-        /// so the spin rate follows the draw rate.
+        /// Draws the help panel with the stage's text until the script ends; a FullGui highlight
+        /// only adds 0.01 radians to _rotation per call, so the spin rate follows the draw rate.
         /// </summary>
         public void Draw(GameTime gameTime, SpriteBatch spriteBatch) {
             if (_stage < _settings.Script.Count) {
+                spriteBatch.Begin();
+                _microhelp.Draw(gameTime, spriteBatch);
+                spriteBatch.End();
+
                 if (_settings.Script[_stage].HighlightControl) {
                     VoiceOverSettings.ScriptElement.ControlElementToHighlight toIlluminate = _settings.Script[_stage].Highlight;
 

@@ -64,9 +64,13 @@ namespace TerrainTest.Log
 			{
 				_overrideSentinelDefinition = sgd.CurrentSentinel.DeepCopy();
 			}
-			else
+			else if (_overrideSentinelDefinition != null)
 			{
 				sgd.CurrentSentinel = _overrideSentinelDefinition.DeepCopy();
+			}
+			else
+			{
+				_overrideForActorWithName = null;
 			}
 		}
 

@@ -1,0 +1,138 @@
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using MultiTerrain;
+using MultiTerrain.Log;
+using SentinelSettings;
+using TerrainTest;
+using TerrainTest.Gui;
+using Xunit;
+
+namespace Tests
+{
+    public class CampaignTests
+    {
+        /// <summary>
+        /// Main menu, Choose Campaign, the main campaign, its mission: the level loads into IngameSequence.
+        /// </summary>
+        [Fact]
+        public void ChoosingACampaignAndAMissionLoadsItsLevel()
+        {
+            GameHarness.Run(UseGamerServices.Use, game => ToMission(game, sim =>
+            {
+                Assert.Equal("into_the_storm", GameHarness.Field(sim, "_level"));
+                Assert.NotNull(sim.LocalPlayerSentinel);
+                Assert.Equal(3, Enemies(sim).Count());
+                Assert.Contains(sim.Actors, a => !(a is LogSentinel));
+            }));
+        }
+
+        /// <summary>
+        /// Shells dropped onto the enemy sentinels destroy them; the player's side wins, the summary shows and
+        /// Space, once it may, returns to the campaign's mission list.
+        /// </summary>
+        [Fact]
+        public void DestroyingTheEnemiesWinsAndSpaceReturnsToTheMissionList()
+        {
+            GameHarness.Run(UseGamerServices.Use, game => WinMission(game));
+        }
+
+        static IEnumerable WinMission(SentinelGame game)
+        {
+            SimManager sim = null;
+            yield return ToMission(game, s => sim = s);
+            yield return Destroy(game, sim, () => Enemies(sim).FirstOrDefault(), sim.LocalPlayerSentinel);
+            Assert.True(sim.LocalPlayerRace().HasWon);
+            yield return SummaryToMissionList(game);
+        }
+
+        /// <summary>
+        /// Losing (the player's sentinel destroyed) shows the summary too; after Space the mission is chosen
+        /// again and loads with the player's sentinel.
+        /// </summary>
+        [Fact]
+        public void LosingShowsTheSummaryAndTheMissionCanBePlayedAgain()
+        {
+            GameHarness.Run(UseGamerServices.Use, game => LoseMission(game));
+        }
+
+        static IEnumerable LoseMission(SentinelGame game)
+        {
+            SimManager sim = null;
+            yield return ToMission(game, s => sim = s);
+            var player = sim.LocalPlayerSentinel;
+            yield return Destroy(game, sim, () => player.isDead() ? null : player, Enemies(sim).First());
+            Assert.False(sim.LocalPlayerRace().HasWon);
+            yield return SummaryToMissionList(game);
+            yield return GameHarness.Choose(game, MenuSettings.FlowControl.Settings_Campaign_Mission_10_Into_the_Storm);
+            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is IngameSequence s && s.HasStarted());
+            var again = (IngameSequence)GameHarness.Sequence(game);
+            yield return GameHarness.WaitFor(() => (bool)GameHarness.Field(again, "_loaded"));
+            Assert.False(again.Simulation.LocalPlayerSentinel.isDead());
+        }
+
+        /// <summary>
+        /// Drops shells onto each target the function names until none is left and a side has won.
+        /// </summary>
+        static IEnumerable Destroy(SentinelGame game, SimManager sim, System.Func<Actor> target, Actor shooter)
+        {
+            var ingame = (IngameSequence)GameHarness.Sequence(game);
+            for (var t = target(); t != null; t = target())
+            {
+                sim.ProjectileManager.AddProjectile(t.TopPosition + 6 * Vector3.Up, Vector3.Down, ProjectileType.Shell, shooter.Id, shooter, 255);
+                yield return GameHarness.Frames(2);
+                yield return SkipMessages(ingame);
+            }
+            yield return GameHarness.WaitFor(() => sim.HasWinner);
+        }
+
+        /// <summary>
+        /// The summary shows; Space, two seconds on, returns to the campaign's mission list.
+        /// </summary>
+        static IEnumerable SummaryToMissionList(SentinelGame game)
+        {
+            var summary = (GameSummaryControl)GameHarness.Field(GameHarness.Sequence(game), "_gameSummaryControl");
+            yield return GameHarness.WaitFor(() => summary.IsActive());
+            var shown = System.Diagnostics.Stopwatch.StartNew();
+            yield return GameHarness.WaitFor(() => shown.Elapsed.TotalSeconds > 2.5);
+            yield return GameHarness.Press(Keys.Space);
+            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
+        }
+
+        static IEnumerable ToMission(SentinelGame game, System.Action<SimManager> check)
+        {
+            yield return GameHarness.ToMainMenu(game);
+            yield return GameHarness.Choose(game, MenuSettings.FlowControl.ChooseCampaign);
+            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignSequence s && s.HasStarted());
+            yield return GameHarness.Choose(game, MenuSettings.FlowControl.ChooseMaleCampaign);
+            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
+            yield return GameHarness.Choose(game, MenuSettings.FlowControl.Settings_Campaign_Mission_10_Into_the_Storm);
+            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is IngameSequence s && s.HasStarted());
+            var ingame = (IngameSequence)GameHarness.Sequence(game);
+            yield return GameHarness.WaitFor(() => (bool)GameHarness.Field(ingame, "_loaded"));
+            check(ingame.Simulation);
+            yield return SkipMessages(ingame);
+        }
+
+        /// <summary>
+        /// Dismisses the mission's messages with Enter, as a player does.
+        /// </summary>
+        static IEnumerable SkipMessages(IngameSequence ingame)
+        {
+            var messages = (IGuiControl)GameHarness.Field(ingame, "_messageDisplayControl");
+            yield return GameHarness.Frames(2);
+            while (messages.IsActive())
+            {
+                yield return GameHarness.Press(Keys.Enter);
+                yield return GameHarness.Frames(2);
+            }
+        }
+
+        static IEnumerable<LogSentinel> Enemies(SimManager sim)
+        {
+            return sim.Actors.OfType<LogSentinel>().Where(a => a.Race != sim.LocalPlayerRace() && !a.isDead());
+        }
+    }
+}
