@@ -95,7 +95,7 @@ namespace Tests
 
         public static IGuiSequence Sequence(SentinelGame game)
         {
-            return (IGuiSequence)Field(game.Sequencer, "_currentSequence");
+            return (IGuiSequence)Field(Field(game, "_sequencer"), "_currentSequence");
         }
 
         public static object Field(object target, string name)

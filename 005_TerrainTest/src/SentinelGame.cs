@@ -36,11 +36,6 @@ namespace TerrainTest
 #endif
         }
 
-        public GuiSequencer Sequencer
-        {
-            get { return _sequencer; }
-        }
-
         protected override void LoadContent()
         {
             _spriteBatch = new SpriteBatch(GraphicsDevice);
