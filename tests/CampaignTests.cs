@@ -74,6 +74,24 @@ namespace Tests
         }
 
         /// <summary>
+        /// With the briefing closed and no input, the first-person view keeps its pitch.
+        /// </summary>
+        [Fact]
+        public void WithoutInputTheFirstPersonViewKeepsItsPitch()
+        {
+            GameHarness.Run(UseGamerServices.Use, game => KeepPitch(game));
+        }
+
+        static IEnumerable KeepPitch(SentinelGame game)
+        {
+            yield return ToMission(game, s => { });
+            var ingame = (IngameSequence)GameHarness.Sequence(game);
+            float pitch = (float)GameHarness.Field(ingame, "updownRot");
+            yield return GameHarness.Frames(300);
+            Assert.Equal(pitch, (float)GameHarness.Field(ingame, "updownRot"));
+        }
+
+        /// <summary>
         /// Drops shells onto each target the function names until none is left and a side has won.
         /// </summary>
         static IEnumerable Destroy(SentinelGame game, SimManager sim, System.Func<Actor> target, Actor shooter)

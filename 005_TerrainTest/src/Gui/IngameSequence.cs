@@ -255,7 +255,7 @@ namespace TerrainTest.Gui
 			    _simulation.LocalPlayerSentinel != null)
 			{
 				var lookAt = (100 * cameraLookAtVector) + _simulation.LocalPlayerSentinel.TopPosition;
-				_simulation.LocalPlayerSentinel.SetArmUpDownRotation(lookAt, LogSentinel.SetAngularComponent.SetAngularComponent);
+				_simulation.LocalPlayerSentinel.SetArmUpDownRotation(lookAt, LogSentinel.SetAngularComponent.DoNetSetAngularComponentForceSetOverrideLaunch);
 			}
 
 			// Construct the view matrix
