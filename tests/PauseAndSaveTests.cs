@@ -100,6 +100,8 @@ namespace Tests
             Assert.All(lists.SelectMany(l => l), i => Assert.True(i.BuildCost > 0));
             yield return GameHarness.Frames(3);
             Assert.True(Drawn(upgrade, "_sentinelRender") && Drawn(upgrade, "_currentItemRender"));
+            Assert.All((List<MicroHelpControl.TextComponent>)GameHarness.Field(upgrade, "_buildPointsComponents"),
+                c => Assert.True(game.GraphicsDevice.Viewport.Bounds.Contains(c._position), "build points drawn at " + c._position));
 
             yield return GameHarness.Press(Keys.Enter);
             yield return GameHarness.Press(Keys.Space);
