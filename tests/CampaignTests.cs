@@ -15,23 +15,9 @@ namespace Tests
     public class CampaignTests
     {
         /// <summary>
-        /// Main menu, Choose Campaign, the main campaign, its mission: the level loads into IngameSequence.
-        /// </summary>
-        [Fact]
-        public void ChoosingACampaignAndAMissionLoadsItsLevel()
-        {
-            GameHarness.Run(UseGamerServices.Use, game => ToMission(game, sim =>
-            {
-                Assert.Equal("into_the_storm", GameHarness.Field(sim, "_level"));
-                Assert.NotNull(sim.LocalPlayerSentinel);
-                Assert.Equal(3, Enemies(sim).Count());
-                Assert.Contains(sim.Actors, a => !(a is LogSentinel));
-            }));
-        }
-
-        /// <summary>
-        /// Shells dropped onto the enemy sentinels destroy them; the player's side wins, the summary shows and
-        /// Space, once it may, returns to the campaign's mission list.
+        /// The main campaign's mission loads its level with the player's sentinel, three enemies and other
+        /// actors. Shells dropped onto the enemy sentinels destroy them; the player's side wins, the summary
+        /// shows and Space, once it may, returns to the campaign's mission list.
         /// </summary>
         [Fact]
         public void DestroyingTheEnemiesWinsAndSpaceReturnsToTheMissionList()
@@ -41,8 +27,12 @@ namespace Tests
 
         static IEnumerable WinMission(SentinelGame game)
         {
-            SimManager sim = null;
-            yield return ToMission(game, s => sim = s);
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
+            SimManager sim = ((IngameSequence)GameHarness.Sequence(game)).Simulation;
+            Assert.Equal("into_the_storm", GameHarness.Field(sim, "_level"));
+            Assert.NotNull(sim.LocalPlayerSentinel);
+            Assert.Equal(3, Enemies(sim).Count());
+            Assert.Contains(sim.Actors, a => !(a is LogSentinel));
             yield return Destroy(game, sim, () => Enemies(sim).FirstOrDefault(), sim.LocalPlayerSentinel);
             Assert.True(sim.LocalPlayerRace().HasWon);
             yield return SummaryToMissionList(game);
@@ -60,8 +50,8 @@ namespace Tests
 
         static IEnumerable LoseMission(SentinelGame game)
         {
-            SimManager sim = null;
-            yield return ToMission(game, s => sim = s);
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
+            SimManager sim = ((IngameSequence)GameHarness.Sequence(game)).Simulation;
             var player = sim.LocalPlayerSentinel;
             yield return Destroy(game, sim, () => player.isDead() ? null : player, Enemies(sim).First());
             Assert.False(sim.LocalPlayerRace().HasWon);
@@ -84,7 +74,7 @@ namespace Tests
 
         static IEnumerable KeepPitch(SentinelGame game)
         {
-            yield return ToMission(game, s => { });
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
             var ingame = (IngameSequence)GameHarness.Sequence(game);
             float pitch = (float)GameHarness.Field(ingame, "updownRot");
             yield return GameHarness.Frames(300);
@@ -117,21 +107,6 @@ namespace Tests
             yield return GameHarness.WaitFor(() => shown.Elapsed.TotalSeconds > 2.5);
             yield return GameHarness.Press(Keys.Space);
             yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
-        }
-
-        static IEnumerable ToMission(SentinelGame game, System.Action<SimManager> check)
-        {
-            yield return GameHarness.ToMainMenu(game);
-            yield return GameHarness.Choose(game, MenuSettings.FlowControl.ChooseCampaign);
-            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignSequence s && s.HasStarted());
-            yield return GameHarness.Choose(game, MenuSettings.FlowControl.ChooseMaleCampaign);
-            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
-            yield return GameHarness.Choose(game, MenuSettings.FlowControl.Settings_Campaign_Mission_10_Into_the_Storm);
-            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is IngameSequence s && s.HasStarted());
-            var ingame = (IngameSequence)GameHarness.Sequence(game);
-            yield return GameHarness.WaitFor(() => (bool)GameHarness.Field(ingame, "_loaded"));
-            check(ingame.Simulation);
-            yield return SkipMessages(ingame);
         }
 
         /// <summary>

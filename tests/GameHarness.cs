@@ -93,6 +93,30 @@ namespace Tests
             yield return Press(Keys.Enter);
         }
 
+        /// <summary>
+        /// From the start through a campaign's mission list into its first mission, loaded, with
+        /// its briefing closed.
+        /// </summary>
+        public static IEnumerable ToMission(SentinelGame game, MenuSettings.FlowControl campaignChoice)
+        {
+            yield return ToMainMenu(game);
+            yield return Choose(game, campaignChoice);
+            if (campaignChoice == MenuSettings.FlowControl.ChooseCampaign)
+            {
+                yield return WaitFor(() => Sequence(game) is ChooseCampaignSequence s && s.HasStarted());
+                yield return Press(Keys.Enter);
+            }
+            yield return WaitFor(() => Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
+            yield return Press(Keys.Enter);
+            yield return WaitFor(() => Sequence(game) is IngameSequence s && s.HasStarted());
+            var ingame = (IngameSequence)Sequence(game);
+            var message = (IGuiControl)Field(ingame, "_messageDisplayControl");
+            yield return WaitFor(() => message.IsActive());
+            for (int i = 0; i < 10 && message.IsActive(); i++)
+                yield return Press(Keys.Enter);
+            Assert.False(message.IsActive());
+        }
+
         public static IGuiSequence Sequence(SentinelGame game)
         {
             return (IGuiSequence)Field(Field(game, "_sequencer"), "_currentSequence");

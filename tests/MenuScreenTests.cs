@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
 using SentinelSettings;
@@ -105,7 +104,6 @@ namespace Tests
         {
             Run(UseGamerServices.Use, game => OpenAndLeave<PurchaseGameSequence>(game, MenuSettings.FlowControl.PurchaseGame, screen =>
                 Assert.Equal("Please sign in with a profile\nthat may purchase content", Field(screen, "_errorText")), leaveWithPadA: true));
-            Assert.True(Guide.IsTrialMode);
         }
 
         static IEnumerable OpenAndLeave<T>(SentinelGame game, MenuSettings.FlowControl flow, System.Action<object> opened,

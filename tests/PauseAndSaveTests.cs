@@ -54,7 +54,7 @@ namespace Tests
 
         static IEnumerable Pause(SentinelGame game)
         {
-            yield return ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
             var ingame = (IngameSequence)GameHarness.Sequence(game);
             var menu = (IGuiControl)GameHarness.Field(ingame, "_ingameMenuControl");
 
@@ -82,7 +82,7 @@ namespace Tests
 
         static IEnumerable Upgrade(SentinelGame game)
         {
-            yield return ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
             var ingame = (IngameSequence)GameHarness.Sequence(game);
             var upgrade = (IGuiControl)GameHarness.Field(ingame, "_chooseUpgradeControl");
             LogSentinel sentinel = ingame.Simulation.LocalPlayerSentinel;
@@ -132,7 +132,7 @@ namespace Tests
 
         static IEnumerable Tutorial(SentinelGame game)
         {
-            yield return ToMission(game, MenuSettings.FlowControl.NewCampaign);
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.NewCampaign);
             var ingame = (IngameSequence)GameHarness.Sequence(game);
             var voiceOver = GameHarness.Field(ingame, "_voiceOverControl");
             var help = GameHarness.Field(ingame, "_microHelp");
@@ -173,7 +173,7 @@ namespace Tests
 
         static IEnumerable WinMainMission(SentinelGame game, bool signedIn)
         {
-            yield return ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
             var ingame = (IngameSequence)GameHarness.Sequence(game);
             StorageManager storage = StorageManager.Instance();
             storage.setGlobalIntegerVariable("BuildPoints", 7);
@@ -214,29 +214,6 @@ namespace Tests
             Assert.Equal(7, StorageManager.Instance().globalIntegerVariable("PersistedBuildPoints"));
             var campaign = GameHarness.Field(missions, "_campaign");
             Assert.Equal(Weapon.WeaponType.ShellShort, ((SentinelDefinition)GameHarness.Field(campaign, "_overrideSentinelDefinition")).LeftWeapon);
-        }
-
-        /// <summary>
-        /// From the title screen through a campaign's mission menu into its first mission, loaded.
-        /// </summary>
-        static IEnumerable ToMission(SentinelGame game, MenuSettings.FlowControl campaignChoice)
-        {
-            yield return GameHarness.ToMainMenu(game);
-            yield return GameHarness.Choose(game, campaignChoice);
-            if (campaignChoice == MenuSettings.FlowControl.ChooseCampaign)
-            {
-                yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignSequence s && s.HasStarted());
-                yield return GameHarness.Press(Keys.Enter);
-            }
-            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
-            yield return GameHarness.Press(Keys.Enter);
-            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is IngameSequence s && s.HasStarted());
-            var ingame = (IngameSequence)GameHarness.Sequence(game);
-            var message = (IGuiControl)GameHarness.Field(ingame, "_messageDisplayControl");
-            yield return GameHarness.WaitFor(() => message.IsActive());
-            for (int i = 0; i < 10 && message.IsActive(); i++)
-                yield return GameHarness.Press(Keys.Enter);
-            Assert.False(message.IsActive());
         }
     }
 }
