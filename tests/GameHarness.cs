@@ -95,9 +95,9 @@ namespace Tests
 
         /// <summary>
         /// From the start through a campaign's mission list into its first mission, loaded, with
-        /// its briefing closed.
+        /// its briefing closed; missionList, if given, looks at the list on the way.
         /// </summary>
-        public static IEnumerable ToMission(SentinelGame game, MenuSettings.FlowControl campaignChoice)
+        public static IEnumerable ToMission(SentinelGame game, MenuSettings.FlowControl campaignChoice, Action<IGuiSequence> missionList = null)
         {
             yield return ToMainMenu(game);
             yield return Choose(game, campaignChoice);
@@ -107,6 +107,7 @@ namespace Tests
                 yield return Press(Keys.Enter);
             }
             yield return WaitFor(() => Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
+            missionList?.Invoke(Sequence(game));
             yield return Press(Keys.Enter);
             yield return WaitFor(() => Sequence(game) is IngameSequence s && s.HasStarted());
             var ingame = (IngameSequence)Sequence(game);

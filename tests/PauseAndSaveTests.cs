@@ -2,7 +2,10 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Gui;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
@@ -12,6 +15,7 @@ using TerrainTest;
 using TerrainTest.Gui;
 using Xunit;
 using ResearchType = MultiTerrain.Log.ResearchTree.ResearchItem.ResearchType;
+using static SentinelSettings.MenuSettings.FlowControl;
 
 namespace Tests
 {
@@ -44,6 +48,23 @@ namespace Tests
         {
             GameHarness.Run(UseGamerServices.Use, game => WinMainMission(game, true));
             GameHarness.Run(UseGamerServices.Use, game => Continue(game), keepStorage: true);
+        }
+
+        /// <summary>
+        /// Winning Into the Storm lists Phantom Menace, which the trial refuses and the full game loads.
+        /// </summary>
+        [Fact]
+        public void PhantomMenaceIsRefusedInTrialModeAndLoadsItsLevelOncePaid()
+        {
+            FieldInfo trial = typeof(Guide).GetField("_isTrialMode", BindingFlags.NonPublic | BindingFlags.Static);
+            try
+            {
+                GameHarness.Run(UseGamerServices.Use, game => PhantomMenace(game, trial));
+            }
+            finally
+            {
+                trial.SetValue(null, true);
+            }
         }
 
         [Fact]
@@ -171,19 +192,55 @@ namespace Tests
             yield return GameHarness.WaitFor(() => Text() == script[6].DisplayText);
         }
 
-        static IEnumerable WinMainMission(SentinelGame game, bool signedIn)
+        static IEnumerable PhantomMenace(SentinelGame game, FieldInfo trial)
         {
             yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign);
-            var ingame = (IngameSequence)GameHarness.Sequence(game);
-            StorageManager storage = StorageManager.Instance();
-            storage.setGlobalIntegerVariable("BuildPoints", 7);
-            ingame.Simulation.LocalPlayerSentinel.ReplaceLeftWeapon(new ResearchTree.ResearchItem { SubType = (int)Weapon.WeaponType.ShellShort });
+            yield return WinToMissionList(game);
+            var missions = GameHarness.Sequence(game);
+            yield return GameHarness.Choose(game, Settings_Campaign_Mission_11_Phantom_Menace);
+            yield return GameHarness.Frames(10);
+            Assert.Same(missions, GameHarness.Sequence(game));
+            Assert.Equal("This option is not available in trial mode", GameHarness.Field(GameHarness.Field(GameHarness.Field(missions, "_menu"), "_microHelp"), "_text"));
 
+            trial.SetValue(null, false);
+            yield return GameHarness.Press(Keys.Enter);
+            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is IngameSequence s && s.HasStarted());
+            var ingame = (IngameSequence)GameHarness.Sequence(game);
+            yield return GameHarness.WaitFor(() => (bool)GameHarness.Field(ingame, "_loaded"));
+            Assert.Equal("phantom_menace", GameHarness.Field(ingame.Simulation, "_level"));
+        }
+
+        /// <summary>
+        /// The flows of the options a mission list shows.
+        /// </summary>
+        static IEnumerable<MenuSettings.FlowControl> Listed(IGuiSequence missions)
+        {
+            return ((MenuSettings)GameHarness.Field(GameHarness.Field(missions, "_menu"), "_settings")).Option.Select(o => o.Flow);
+        }
+
+        /// <summary>
+        /// The player's side wins the mission; Space leaves its summary for the mission list.
+        /// </summary>
+        static IEnumerable WinToMissionList(SentinelGame game)
+        {
+            var ingame = (IngameSequence)GameHarness.Sequence(game);
             ingame.Simulation.LocalPlayerRace().setHasWon();
             yield return GameHarness.WaitFor(() => ingame.Simulation.HasWinner);
             for (int i = 0; i < 30 && !(GameHarness.Sequence(game) is ChooseCampaignMapSequence); i++)
                 yield return GameHarness.Press(Keys.Space);
             yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
+            Assert.Contains(Settings_Campaign_Mission_11_Phantom_Menace, Listed(GameHarness.Sequence(game)));
+        }
+
+        static IEnumerable WinMainMission(SentinelGame game, bool signedIn)
+        {
+            yield return GameHarness.ToMission(game, MenuSettings.FlowControl.ChooseCampaign,
+                missions => Assert.DoesNotContain(Settings_Campaign_Mission_11_Phantom_Menace, Listed(missions)));
+            var ingame = (IngameSequence)GameHarness.Sequence(game);
+            StorageManager storage = StorageManager.Instance();
+            storage.setGlobalIntegerVariable("BuildPoints", 7);
+            ingame.Simulation.LocalPlayerSentinel.ReplaceLeftWeapon(new ResearchTree.ResearchItem { SubType = (int)Weapon.WeaponType.ShellShort });
+            yield return WinToMissionList(game);
 
             string autosave = Path.Combine(GameHarness.StorageRoot, "OuterRimStorage", "autosave.sav");
             Assert.Equal(signedIn, File.Exists(autosave));
@@ -211,6 +268,7 @@ namespace Tests
             var missions = GameHarness.Sequence(game);
             var options = ((MenuSettings)GameHarness.Field(missions, "_menuSettings")).Option;
             Assert.Contains(options, o => o.Flow == MenuSettings.FlowControl.Settings_Campaign_Mission_10_Into_the_Storm);
+            Assert.Contains(Settings_Campaign_Mission_11_Phantom_Menace, Listed(missions));
             Assert.Equal(7, StorageManager.Instance().globalIntegerVariable("PersistedBuildPoints"));
             var campaign = GameHarness.Field(missions, "_campaign");
             Assert.Equal(Weapon.WeaponType.ShellShort, ((SentinelDefinition)GameHarness.Field(campaign, "_overrideSentinelDefinition")).LeftWeapon);
