@@ -266,9 +266,9 @@ namespace Tests
             yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ChooseCampaignMapSequence s && s.HasStarted());
 
             var missions = GameHarness.Sequence(game);
-            var options = ((MenuSettings)GameHarness.Field(missions, "_menuSettings")).Option;
-            Assert.Contains(options, o => o.Flow == MenuSettings.FlowControl.Settings_Campaign_Mission_10_Into_the_Storm);
-            Assert.Contains(Settings_Campaign_Mission_11_Phantom_Menace, Listed(missions));
+            var listed = Listed(missions).ToList();
+            Assert.Contains(Settings_Campaign_Mission_10_Into_the_Storm, listed);
+            Assert.Contains(Settings_Campaign_Mission_11_Phantom_Menace, listed);
             Assert.Equal(7, StorageManager.Instance().globalIntegerVariable("PersistedBuildPoints"));
             var campaign = GameHarness.Field(missions, "_campaign");
             Assert.Equal(Weapon.WeaponType.ShellShort, ((SentinelDefinition)GameHarness.Field(campaign, "_overrideSentinelDefinition")).LeftWeapon);
