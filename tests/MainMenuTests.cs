@@ -1,7 +1,11 @@
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
 using SentinelSettings;
+using StackGameSettings;
+using StackRen;
 using TerrainTest;
 using TerrainTest.Gui;
 using Xunit;
@@ -31,6 +35,16 @@ namespace Tests
             Assert.Equal(0, menu.CurrentSelection);
             Assert.Equal(MenuSettings.FlowControl.Continue, menu.Flow());
             Assert.Equal("There are no saved games available", GameHarness.Field(help, "_text"));
+
+            // The highlighted row's twinkles, once their end scale has no randomness, all end at that scale.
+            var emitter = ((List<ParticleEmitter>)GameHarness.Field(menu, "_particleEmitter"))[0];
+            var twinkle = (ParticleEmitterSettings)GameHarness.Field(emitter, "_settings");
+            twinkle.EndScaleValueRandomness = 0;
+            yield return GameHarness.Frames(120);
+            var alive = ((List<Particle>)GameHarness.Field(emitter, "_particle")).Where(p => p.IsAlive).ToList();
+            Assert.NotEmpty(alive);
+            Assert.All(alive, p => Assert.Equal(twinkle.EndScaleValue, (float)GameHarness.Field(p, "_endScale")));
+
             yield return GameHarness.Press(Keys.Enter);
             yield return GameHarness.Frames(10);
             Assert.False(mainMenu.HasFinished());

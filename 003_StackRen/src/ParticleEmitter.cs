@@ -176,7 +176,7 @@ namespace StackRen
                 _settings.StartScaleValueRandomness)), // Scale
                 (float)(_settings.EndScaleValue +
                 (random().NextDouble() *
-                _settings.EndScaleValue)), // End scale
+                _settings.EndScaleValueRandomness)), // End scale
                 _settings.StartColor,       // Start color
                 _settings.EndColor,         // End color
                 TimeSpan.FromSeconds(       // TTL
