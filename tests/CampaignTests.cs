@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain;
 using MultiTerrain.Log;
@@ -33,6 +34,14 @@ namespace Tests
             Assert.NotNull(sim.LocalPlayerSentinel);
             Assert.Equal(3, Enemies(sim).Count());
             Assert.Contains(sim.Actors, a => !(a is LogSentinel));
+
+            // Each frame draws its projectiles from a new vertex buffer and releases the last frame's.
+            Actor player = sim.LocalPlayerSentinel;
+            sim.ProjectileManager.AddProjectile(player.TopPosition + 10 * Vector3.Up, Vector3.Up, ProjectileType.Bullet, player.Id, player, 1);
+            yield return GameHarness.Frames(2);
+            var drawn = (VertexBuffer)GameHarness.Field(sim.ProjectileManager, "_projectileVertexBuffer");
+            yield return GameHarness.Frames(1);
+            Assert.True(drawn.IsDisposed);
             yield return Destroy(game, sim, () => Enemies(sim).FirstOrDefault(), sim.LocalPlayerSentinel);
             Assert.True(sim.LocalPlayerRace().HasWon);
             yield return SummaryToMissionList(game);

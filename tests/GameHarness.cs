@@ -128,6 +128,11 @@ namespace Tests
             return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
+        public static void SetField(object target, string name, object value)
+        {
+            target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
         public static IEnumerable WaitFor(Func<bool> condition, int maxFrames = 1200, [CallerFilePath] string file = "", [CallerLineNumber] int line = 0)
         {
             for (int frame = 0; !condition(); frame++)

@@ -5,6 +5,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using MultiTerrain;
 using MultiTerrain.Log;
+using MultiTerrain.PhysicsObjects.Vehicle;
 using MultiTerrain.Render;
 using TerrainTest;
 using Xunit;
@@ -37,6 +38,8 @@ namespace Tests
             storage.setGlobalVariable("bridge_down", false);
             storage.setGlobalIntegerVariable("BuildPoints", 1);
             storage.persistGame(new SaveGameData { PlayerTag = me, MapSettings = "tutorial" }, StorageManager.SaveType.Autosave);
+            storage.persistGame(new SaveGameData { PlayerTag = me, MapSettings = "tutorial" }, StorageManager.SaveType.Autosave);
+            Assert.Single(storage.signedInGamerSavedGames());
 
             storage.setGlobalVariable("bridge_down", true);
             storage.setGlobalVariable("ally_lost", false);
@@ -72,6 +75,7 @@ namespace Tests
         {
             ActorDefinition hunter = Sentinel("hunter", 150, 210, TargetSelectionType.Closest, Weapon.WeaponType.FlameThrower, Weapon.WeaponType.Chaingun);
             hunter.AI.ClosingDistance = ClosingDistanceType.MaximumAllWeapons;
+            hunter.LeftRightRotation = MathHelper.Pi;
             ActorDefinition hidden = Barrel("hidden", Race.Green, 150, 205);
             hidden.AITargettable = false;
             ActorDefinition shielded = Barrel("shielded", Race.Red, 158, 210);
@@ -91,6 +95,14 @@ namespace Tests
             Step(1);
             Assert.Equal("prey", TargetOf("hunter"));
 
+            // With its flame thrower overheated it drives up to the prey, then holds its motors locked.
+            GameHarness.SetField(seeker.LeftArm, "_heat", 1f);
+            GameHarness.SetField(seeker.LeftArm, "_overheated", true);
+            for (int i = 0; i < 1200 && Vector3.Distance(seeker.Position, _sim.MatchingActorByName("prey").Position) > 14f; i++)
+                Step(1);
+            Step(240);
+            Assert.All(((DefaultTank)seeker.Body).Wheels, w => Assert.True(w.Locked));
+
             // Once the prey is gone it takes the next closest.
             _sim.MatchingActorByName("prey").TakeDamage(100);
             Step(2);
@@ -105,6 +117,15 @@ namespace Tests
             });
             Step(1);
             Assert.Equal(7.5f * 7.5f, (float)GameHarness.Field(GameHarness.Field(seeker, "_behaviour"), "_range2"));
+
+            // A message action may name no sound.
+            _sim.Race(Race.Blue).addActionWithCondition(new MultiTerrain.Render.Action
+            {
+                ActionToApply = MultiTerrain.Render.Action.ActionType.DisplayUserMessage, SetVariableTrue = "Hunt on",
+                Condition = new Condition { CheckType = Condition.Check.True },
+            });
+            Step(1);
+            Assert.Contains((List<DesiredUserMessage>)GameHarness.Field(_sim, "_desiredMessages"), m => m.Text == "Hunt on");
         }
 
         [Fact]
@@ -116,9 +137,11 @@ namespace Tests
         private IEnumerable Shoot(SentinelGame game)
         {
             Weapon.WeaponType shell = Weapon.WeaponType.Shell, chaingun = Weapon.WeaponType.Chaingun;
+            ActorDefinition near = Barrel("near", Race.Green, 200, 60), far = Barrel("far", Race.Green, 204, 60);
+            near.HP = far.HP = 40;
             yield return Load(game, Sentinel("sentry", 125, 165, TargetSelectionType.PassiveGoActive, shell, chaingun),
                 Sentinel("buddy", 105, 185, TargetSelectionType.PassiveGoActive, chaingun, chaingun),
-                Sentinel("loner", 125, 300, TargetSelectionType.PassiveGoActive, chaingun, chaingun));
+                Sentinel("loner", 125, 300, TargetSelectionType.PassiveGoActive, chaingun, chaingun), near, far);
             LogSentinel player = _sim.LocalPlayerSentinel;
             Actor sentry = _sim.MatchingActorByName("sentry");
             Step(30);
@@ -135,6 +158,68 @@ namespace Tests
             // A passive friend within 100 joins in; one farther away does not hear it.
             Assert.Equal("player", TargetOf("buddy"));
             Assert.Null(TargetOf("loner"));
+
+            // An explosion hurts an actor more the deeper it reaches into it.
+            Actor nearest = _sim.MatchingActorByName("near"), farther = _sim.MatchingActorByName("far");
+            _sim.ProjectileManager.AddExplosion(nearest.Position, ProjectileManager.ExplosionSmoke.NoSmoke, ProjectileManager.ExplosionSize.Small);
+            Assert.InRange(farther.HealthFraction(), nearest.HealthFraction() + 0.01f, 0.99f);
+
+            // A shell thrower's barrel recoils backwards on every shot.
+            Weapon barrel = ((LogSentinel)sentry).Physical.LeftArm;
+            Matrix rest = (Matrix)GameHarness.Field(barrel, "_resetTransform");
+            for (int shot = 0; shot < 15; shot++)
+            {
+                barrel.StartFireAnimation(new GameTime(TimeSpan.FromSeconds(shot), TimeSpan.Zero));
+                barrel.PlayFireAnimation(new GameTime(TimeSpan.FromSeconds(shot + 0.1), TimeSpan.FromSeconds(0.1)));
+                Matrix slid = ((Matrix[])GameHarness.Field(barrel, "_transforms"))[(int)GameHarness.Field(barrel, "_barrelBoneIndex")];
+                Assert.True(Vector3.Dot(slid.Translation - rest.Translation, Vector3.TransformNormal(Vector3.Down, rest)) > 0, "shot " + shot);
+                barrel.PlayFireAnimation(new GameTime(TimeSpan.FromSeconds(shot + 0.5), TimeSpan.FromSeconds(0.4)));
+            }
+        }
+
+        [Fact]
+        public void UpgradesReachAHoverSentinelsBodyAndALeftWeaponsRanges()
+        {
+            GameHarness.Run(UseGamerServices.DoNotUse, game => Upgrade(game));
+        }
+
+        private IEnumerable Upgrade(SentinelGame game)
+        {
+            yield return Load(game);
+            LogSentinel hover = _sim.Actors.OfType<LogSentinel>().First(s => s.Body is DefaultHoverTank);
+            hover.ReplaceBodyType(new ResearchTree.ResearchItem { SubType = (int)BodyType.SimpleRobotBoostOne });
+            Assert.Equal(BodyType.SimpleRobotBoostOne, hover.CreateActorDefinition(1, 1).Sentinel.BodyType);
+
+            // The player's plasma gun (reaching 140 x 7) gives way to a chain gun (160 x 9).
+            LogSentinel player = _sim.LocalPlayerSentinel;
+            player.ReplaceLeftWeapon(new ResearchTree.ResearchItem { SubType = (int)Weapon.WeaponType.Chaingun });
+            Assert.Equal(1440f, player.LeftArm.Range);
+            Assert.Equal(Math.Max(player.LeftArm.Range, player.RightArm.Range), player.CloseWithEnemiesRange(ClosingDistanceType.MaximumSingleWeapon));
+            Assert.Equal(Math.Min(player.LeftArm.Range, player.RightArm.Range), player.CloseWithEnemiesRange(ClosingDistanceType.MaximumAllWeapons));
+        }
+
+        [Fact]
+        public void ProjectileCastAsARayHitsOnlyWhatEachFramesStepReachesAndNeverItsShooter()
+        {
+            GameHarness.Run(UseGamerServices.DoNotUse, game => ShootRays(game));
+        }
+
+        private IEnumerable ShootRays(SentinelGame game)
+        {
+            Weapon.WeaponType chaingun = Weapon.WeaponType.Chaingun;
+            yield return Load(game, Sentinel("sentry", 125, 165, TargetSelectionType.PassiveGoActive, chaingun, chaingun),
+                Sentinel("loner", 125, 300, TargetSelectionType.PassiveGoActive, chaingun, chaingun));
+            _sim.ProjectileManager.ModelAsBody = false;
+            Actor sentry = _sim.MatchingActorByName("sentry"), loner = _sim.MatchingActorByName("loner");
+
+            // Fired from inside the loner at the sentry 135 away, within a second's travel.
+            _sim.ProjectileManager.AddProjectile(loner.Position, Vector3.Normalize(sentry.Position - loner.Position), ProjectileType.Bullet, loner.Id, loner, 7);
+            Step(1);
+            Assert.Equal(1f, sentry.HealthFraction());
+            for (int i = 0; i < 200 && sentry.HealthFraction() == 1f; i++)
+                Step(1);
+            Assert.True(sentry.HealthFraction() < 1f);
+            Assert.Equal(1f, loner.HealthFraction());
         }
 
         /// <summary>

@@ -73,6 +73,10 @@ namespace Tests
             Assert.True(along > 2f, "moved " + along + " along its facing");
             Assert.InRange(Math.Abs(moved.X), 0f, 0.2f);
             Assert.InRange(Math.Abs(Yaw() - yaw), 0f, 0.05f);
+
+            // Told to reverse while its wheels still spin forward, it brakes them toward reverse.
+            Drive(-1f, 0f, 1);
+            Assert.All(_tank.Wheels, w => Assert.True(w.AngularVelocity < 0f, "spin " + w.AngularVelocity));
         }
 
         [Fact]

@@ -371,7 +371,8 @@ namespace MultiTerrain
 				
 				if(res)
 				{
-					dam = ((float)BasicTTL / (pen*pen));
+					// grows with the overlap: BasicTTL where the blast reaches its radius deep
+					dam = ((float)BasicTTL * pen / 5.0f);
 					ab.TakeDamage((int)dam);
 					if (!body.IsStatic && body.IsParticle == false)
 					{
@@ -482,19 +483,22 @@ namespace MultiTerrain
 
 		private void GenerateRayCast(float amount, int x, Vector3 oldPos)
 		{
+			// the shooter's body, whose actor the projectile's Id names
 			_ignoreBody = null;
+			foreach (RigidBody body in _world.RigidBodies)
+				if (body.Tag is Actor && ((Actor)body.Tag).Id == _projectilePool[x].Id) _ignoreBody = body;
 
 			RigidBody body_result; JVector normal; float frac;
 			JVector pro_vel = Conversion.ToJitterVector(_projectilePool[x].Velocity);
 			if (_world.CollisionSystem.Raycast(Conversion.ToJitterVector(oldPos),
-					pro_vel, _raycast, out body_result, out normal, out frac))
+					pro_vel * amount, _raycast, out body_result, out normal, out frac))
 			{
 				//look for terrain
 				TerrainShape gsIE;	
 				Actor ai;
 				if((gsIE = (body_result.Shape as TerrainShape)) != null)
 				{
-					_projectilePool[x].Hit(oldPos + frac *
+					_projectilePool[x].Hit(oldPos + frac * amount *
 							_projectilePool[x].Velocity);
 				}
 				if((ai = (body_result.Tag as Actor)) != null)
@@ -513,6 +517,7 @@ namespace MultiTerrain
 		{
 			if (_projectileVertexList.Count > 0)
 			{
+				if (_projectileVertexBuffer != null) _projectileVertexBuffer.Dispose();
                 _projectileVertexBuffer = new VertexBuffer(_game.GraphicsDevice,
 								typeof(VertexPositionNormalColor), 
 								_projectileVertexList.Count, BufferUsage.WriteOnly);
@@ -567,6 +572,7 @@ namespace MultiTerrain
 			}
 			_bazookaSmokeParticleSystem.FreeAllparticles();
 			_explosionSmokeParticleSystem.FreeAllparticles();
+			_orangeSmokeParticleSystem.FreeAllparticles();
 			explosionParticleSystem.FreeAllparticles();
 			_plasmaSmokeParticleSystem.FreeAllparticles();
 		}

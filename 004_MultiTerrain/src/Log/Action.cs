@@ -98,10 +98,10 @@ namespace MultiTerrain.Log
                 case Render.Action.ActionType.DisplayUserMessage:
                     {
                         // Here SetVariableTrue is the message text and SetVariableFalse the sound
-                        // asset name, which is always loaded; the WithMessage path at the end
-                        // skips loading when the sound name is empty.
+                        // asset name, which, as on the WithMessage path at the end, is loaded
+                        // only when it is not empty.
                         DesiredUserMessage message = new DesiredUserMessage(_action.SetVariableTrue, _action.SetVariableFalse);
-                        message.SoundEffect = _condition.Race.Simulation.Terrain.Content.Load < SoundEffect>(message.Sound);
+                        if (!String.IsNullOrEmpty(message.Sound)) message.SoundEffect = _condition.Race.Simulation.Terrain.Content.Load < SoundEffect>(message.Sound);
                         _condition.Race.Simulation.addUserMessage(message);
                     }
                     break;

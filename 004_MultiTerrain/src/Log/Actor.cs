@@ -614,7 +614,7 @@ namespace MultiTerrain.Log
                     float testDelta = desiredAngle - _leftRightRotation;
                     if (testDelta > MathHelper.Pi)
                     {
-                        return -testDelta;
+                        return testDelta - MathHelper.TwoPi;
                     }
                     else
                     {
@@ -632,7 +632,7 @@ namespace MultiTerrain.Log
                     else
                     {
                         // Rotate left.
-                        return testDelta;
+                        return MathHelper.TwoPi - testDelta;
                     }
                 }
                 

@@ -212,7 +212,7 @@ namespace MultiTerrain.Log
 
             Vector3 top_pos = position;
             top_pos.Y += leg_height + legs_height;
-            SimpleModel sm3 = CreateSimpleModel(position, "common/models/water_tower_top");
+            SimpleModel sm3 = CreateSimpleModel(top_pos, "common/models/water_tower_top");
 
             CylinderShape bs3 = new CylinderShape(5.5f, 1.75f);
             top_pos.Y += bs3.Height * 0.5f;

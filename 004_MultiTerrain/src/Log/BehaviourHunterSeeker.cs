@@ -227,7 +227,7 @@ namespace MultiTerrain.Log
             {
                 Vector2 circleLoc = new Vector2(_currentTarget.Position.X - computer.Position.X, _currentTarget.Position.Z - computer.Position.Z);
                 Vector3 movingLoc = computer.Body.LinearVelocity.ToXNAVector();
-                Vector2 movingCircleLoc = new Vector2(circleLoc.X + movingLoc.X, circleLoc.Y + movingLoc.Z);
+                Vector2 movingCircleLoc = new Vector2(circleLoc.X - movingLoc.X, circleLoc.Y - movingLoc.Z);
                 float toCircleLocLengthSquared = circleLoc.LengthSquared();
                 float toMovingLocLengthSquared = movingCircleLoc.LengthSquared();
                 bool outOfRange = toCircleLocLengthSquared > _range2 ? true : moveNearer;
@@ -285,6 +285,8 @@ namespace MultiTerrain.Log
                 {
                     df.SetInput(0f, 0f);
                     df.LockMotionUnits();
+                    _lastAcceleration = 0f;
+                    _lastSteer = 0f;
                 }
                 _nextDecisionTime = gameTime.TotalGameTime + TimeSpan.FromMilliseconds(delayMilliseconds);
                 _nextDecisionTimeTorso = gameTime.TotalGameTime + TimeSpan.FromMilliseconds(delayTorsoMilliseconds);

@@ -91,7 +91,7 @@ namespace MultiTerrain.Log
             float angle = computer.RequiredTurnAngle(betterLoc);
             Vector2 circleLoc = new Vector2(betterLoc.X - computer.Position.X, betterLoc.Z - computer.Position.Z);
             Vector3 movingLoc = computer.Body.LinearVelocity.ToXNAVector();
-            Vector2 movingCircleLoc = new Vector2(circleLoc.X + movingLoc.X, circleLoc.Y + movingLoc.Z);
+            Vector2 movingCircleLoc = new Vector2(circleLoc.X - movingLoc.X, circleLoc.Y - movingLoc.Z);
             const float howFar = 2f;
 
             float toCircleLocLengthSquared = circleLoc.LengthSquared();
@@ -175,6 +175,8 @@ namespace MultiTerrain.Log
             {
                 df.SetInput(0f, 0f);
                 df.LockMotionUnits();
+                _lastAcceleration = 0f;
+                _lastSteer = 0f;
             }
             _nextDecisionTime = gameTime.TotalGameTime + TimeSpan.FromMilliseconds(delayMilliseconds);
         }

@@ -21,7 +21,8 @@ namespace MultiTerrain.Log
         public CountdownClock(string label, int seconds)
         {
             _actualSecondsRemaining = _totalSeconds = seconds;
-            _displaySecondsRemaining = seconds;
+            _displayMinutesRemaining = seconds / 60;
+            _displaySecondsRemaining = seconds % 60;
             _label = label;
             _text = new StringBuilder(50);
             SetText();

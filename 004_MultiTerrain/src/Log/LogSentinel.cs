@@ -372,6 +372,7 @@ namespace MultiTerrain.Log
             {
                 JVector pos = this.Body.Position;
                 pos.Y = pos.Y + 2;
+                this.Body.Position = pos;
                 this.Body.Orientation = JMatrix.CreateRotationY(LeftRightRotation);
                 this.Body.LinearVelocity *= 0.1f;
                 this.Body.AngularVelocity *= 0.1f;
@@ -638,7 +639,8 @@ namespace MultiTerrain.Log
             def.Sentinel.BodyType = (BodyType)ri.SubType;
             StoreNewSentinelDefinition(def.Sentinel);
             DefaultTank b = Body as DefaultTank;
-            b.DriveTorque = 15 * def.EnginePowerBonus * ActorFactory.BodyTypeEnginePowerBonus(def.Sentinel.BodyType);
+            if (b != null)
+                b.DriveTorque = 15 * def.EnginePowerBonus * ActorFactory.BodyTypeEnginePowerBonus(def.Sentinel.BodyType);
         }
 
         public void ReplaceTorsoType(ResearchTree.ResearchItem ri)
@@ -660,6 +662,7 @@ namespace MultiTerrain.Log
             {
                 _rightArm = new LogWeapon(def.Sentinel.RightWeapon, determineDamage(def.Sentinel.RightWeapon), this, _sentinel.RightArm);
             }
+            FixupSimManager();
             SimManager.Terrain.AddRenderable(_sentinel);
         }
 

@@ -212,7 +212,8 @@ namespace MultiTerrain.Log
                             typeof(PieceUpgradeSaveGameData), typeof(PieceUpgradeSaveGameData), typeof(BuildQueueEntrySaveGameData), typeof(BuildQueueUpgradeEntrySaveGameData) });
                         serializer.Serialize(stream, saveGame);
                         // Added to the in-memory list only after Serialize returns, so a save that
-                        // failed to write is not listed.
+                        // failed to write is not listed; it replaces the entry of the file it overwrote.
+                        _savedGames.RemoveAll(sg => sg.Filename == filename);
                         _savedGames.Add(saveGame);
                     }
                 }

@@ -157,10 +157,12 @@ namespace MultiTerrain.Render
         }
 
         /// <summary>
-        /// Keeps a private clone, so later changes to the caller's effect do not reach this object.
+        /// Keeps a private clone, so later changes to the caller's effect do not reach this object;
+        /// the clone it replaces is disposed.
         /// </summary>
         public virtual void SetEffect(Effect ne)
         {
+            if (_shadowEffect != null) _shadowEffect.Dispose();
             _shadowEffect = (Effect)ne.Clone();
         }
 
@@ -196,6 +198,7 @@ namespace MultiTerrain.Render
             _children.Clear();
             DoDispose();
 
+            if (_shadowEffect != null) _shadowEffect.Dispose();
             _shadowEffect = null;
             _shadowRenderTarget = null;
         }

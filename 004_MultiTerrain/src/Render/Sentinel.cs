@@ -395,7 +395,7 @@ namespace MultiTerrain.Render
         /// <summary>
         /// Gives every mesh part its own clone of the shared effect. Each part's texture is read
         /// from its current effect first and copied onto the clone, so the current effect must
-        /// expose a Texture parameter.
+        /// expose a Texture parameter; the effect it replaces is disposed.
         /// </summary>
         private void SetBodyPartEffect(Effect ne, Model model)
         {
@@ -404,9 +404,11 @@ namespace MultiTerrain.Render
             {
                 foreach (var meshPart in mesh.MeshParts)
                 {
-                    modelTexture = meshPart.Effect.Parameters["Texture"].GetValueTexture2D();
+                    Effect replaced = meshPart.Effect;
+                    modelTexture = replaced.Parameters["Texture"].GetValueTexture2D();
                     meshPart.Effect = ne.Clone();
                     meshPart.Effect.Parameters["Texture"].SetValue(modelTexture);
+                    replaced.Dispose();
                 }
             }
         }

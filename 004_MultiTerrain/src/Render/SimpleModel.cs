@@ -83,11 +83,13 @@ namespace MultiTerrain.Render
                 {
                     foreach (ModelMeshPart part in mesh.MeshParts)
                     {
-                        Texture2D texture = part.Effect.Parameters["Texture"].GetValueTexture2D();
+                        Effect replaced = part.Effect;
+                        Texture2D texture = replaced.Parameters["Texture"].GetValueTexture2D();
 
                         // Custom...for shadow effect which uses AlphaTestEffect (which also has an SetTexture Effect)
                         part.Effect = ne.Clone();
                         part.Effect.Parameters["Texture"].SetValue(texture);
+                        replaced.Dispose();
                     }
                 }
             }

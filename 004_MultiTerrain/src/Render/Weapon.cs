@@ -202,7 +202,7 @@ namespace MultiTerrain.Render
 
         /// <summary>
         /// Each part gets its own clone of the shared effect. The texture must be read from the old
-        /// effect before that effect is replaced, or it would be lost.
+        /// effect before that effect is replaced and disposed, or it would be lost.
         /// </summary>
         public override void SetEffect(Effect ne)
         {
@@ -212,11 +212,13 @@ namespace MultiTerrain.Render
             {
                 foreach (ModelMeshPart part in mesh.MeshParts)
                 {
-                    Texture2D texture = part.Effect.Parameters["Texture"].GetValueTexture2D();
+                    Effect replaced = part.Effect;
+                    Texture2D texture = replaced.Parameters["Texture"].GetValueTexture2D();
 
                     // Custom...for shadow effect which uses AlphaTestEffect (which also has an SetTexture Effect)
                     part.Effect = ne.Clone();
                     part.Effect.Parameters["Texture"].SetValue(texture);
+                    replaced.Dispose();
                 }
             }
         }
@@ -299,7 +301,8 @@ namespace MultiTerrain.Render
 
         /// <summary>
         /// Does nothing while an animation is active, so repeated fire calls do not extend the
-        /// flash. For recoil, the barrel is first snapped back to its loaded transform. For None,
+        /// flash. For recoil, the barrel is first snapped back to its loaded transform and the
+        /// slide's clock restarts. For None,
         /// only the active flag and the clock are set, and the flash end time is left unchanged.
         /// </summary>
         internal void StartFireAnimation(GameTime gameTime)
@@ -315,6 +318,7 @@ namespace MultiTerrain.Render
                     case AnimationType.RecoilBarrel:
                         _renderFlameUntil = gameTime.TotalGameTime + TimeSpan.FromSeconds(0.25f);
                         _transforms[_barrelBoneIndex] = _resetTransform;
+                        _rotation = 0f;
                     break;
                 }
 
@@ -342,7 +346,7 @@ namespace MultiTerrain.Render
                     break;
                     case AnimationType.RecoilBarrel:
                         _rotation += (float)gameTime.ElapsedGameTime.TotalSeconds;
-                        // The slide is the sine of the accumulated time scaled to at most 0.25
+                        // The slide is the sine of the time since the shot scaled to at most 0.25
                         // units. Each frame's slide compounds onto the bone's transform, and the
                         // recoil is undone when the animation ends.
                         float distanceMoved = (float)Math.Sin(_rotation) * 0.25f;

@@ -96,7 +96,7 @@ namespace MultiTerrain.UI
         {
             /* Properties */
             _device = graphicsDevice;
-            _sentinel = sentinel;
+            AssignSentinel(sentinel);
 
             /* UI */
             _spriteBatch = new SpriteBatch(graphicsDevice);
@@ -180,7 +180,7 @@ namespace MultiTerrain.UI
 
             _backgroundDestination = new Rectangle[2];
             _backgroundDestination[0] = new Rectangle(0, 0, _background[0].Width, _background[0].Height);
-            _backgroundDestination[1] = new Rectangle(graphicsDevice.Viewport.Width - _background[1].Width, 0, _background[1].Width, _background[0].Height);
+            _backgroundDestination[1] = new Rectangle(graphicsDevice.Viewport.Width - _background[1].Width, 0, _background[1].Width, _background[1].Height);
 
 
             _weaponDestination[0] = new Rectangle(_backgroundDestination[0].Width, 0,

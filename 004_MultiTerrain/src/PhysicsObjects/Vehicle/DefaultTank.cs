@@ -370,16 +370,16 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
             dSteerVel = JMath.Clamp(dSteerVel, -dSteer, dSteer);
             this.steering += dSteerVel;
 
-            // Braking wheels get three times the base torque and counter-steer wheels its
-            // negation, and the flag is cleared so it lasts one step. Braking is checked first, so
-            // it wins when both flags are set.
+            // Braking wheels get three times the base torque toward the wanted throttle, not the
+            // ramped one, and counter-steer wheels its negation, and the flag is cleared so it
+            // lasts one step. Braking is checked first, so it wins when both flags are set.
             float torque = this.DriveTorque * 0.5f;
 
             foreach (Wheel wheel in wheels)
             {
                 if (wheel.Braking)
                 {
-                    wheel.AddTorque(torque * accelerate * 3);
+                    wheel.AddTorque(torque * destAccelerate * 3);
                     wheel.Braking = false;
                 }
                 else if (wheel.ApplyCounterSteer)
