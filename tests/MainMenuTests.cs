@@ -1,6 +1,8 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using MultiTerrain.Log;
 using SentinelSettings;
@@ -35,6 +37,7 @@ namespace Tests
             Assert.Equal(0, menu.CurrentSelection);
             Assert.Equal(MenuSettings.FlowControl.Continue, menu.Flow());
             Assert.Equal("There are no saved games available", GameHarness.Field(help, "_text"));
+            Assert.True(((Rectangle)GameHarness.Field(help, "_microhelpbackgroundRect")).Height >= (float)GameHarness.Field(help, "_lineHeightOffset"));
 
             // The highlighted row's twinkles, once their end scale has no randomness, all end at that scale.
             var emitter = ((List<ParticleEmitter>)GameHarness.Field(menu, "_particleEmitter"))[0];
@@ -55,7 +58,21 @@ namespace Tests
             Assert.Equal(options[menu.CurrentSelection].BigText, GameHarness.Field(help, "_text"));
 
             yield return GameHarness.Press(Keys.Escape);
-            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ExitGameSequence);
+            yield return GameHarness.WaitFor(() => GameHarness.Sequence(game) is ExitGameSequence s && s.HasStarted());
+
+            // The exit menu's prompt is drawn over the menu's background, in its own colour.
+            var exitMenu = GameHarness.Field(GameHarness.Sequence(game), "_menu");
+            string prompt = ((MenuSettings)GameHarness.Field(exitMenu, "_settings")).Prompt;
+            Vector2 at = (Vector2)GameHarness.Field(exitMenu, "_menuPosition");
+            Vector2 size = ((SpriteFont)GameHarness.Field(exitMenu, "_font")).MeasureString(prompt);
+            var viewport = game.GraphicsDevice.Viewport;
+            using (var target = new RenderTarget2D(game.GraphicsDevice, viewport.Width, viewport.Height))
+            {
+                GameHarness.Sequence(game).Draw(new GameTime(), new SpriteBatch(game.GraphicsDevice), target);
+                var pixels = new Color[(int)size.X * (int)size.Y];
+                target.GetData(0, new Rectangle((int)at.X, (int)at.Y, (int)size.X, (int)size.Y), pixels, 0, pixels.Length);
+                Assert.Contains(Color.WhiteSmoke, pixels);
+            }
         }
     }
 }

@@ -167,6 +167,13 @@ namespace Tests
             Assert.NotNull(GameHarness.Field(voiceOver, "_currentSound"));
             Vector3 start = Camera();
             yield return GameHarness.WaitFor(() => Vector3.Distance(start, Camera()) > 50);
+            // Held past its 5 s, the first stage's camera stays where its move ended; then it ends on time.
+            script[0].StageAutoTerminates = false;
+            yield return GameHarness.Frames(400);
+            Vector3 end = Camera();
+            yield return GameHarness.Frames(30);
+            Assert.Equal(end, Camera());
+            script[0].StageAutoTerminates = true;
             yield return GameHarness.WaitFor(() => ingame.currentVoiceOverStage() == 1);
             float turn = (float)GameHarness.Field(ingame, "leftrightRot");
             yield return GameHarness.WaitFor(() => (float)GameHarness.Field(ingame, "leftrightRot") != turn);

@@ -158,6 +158,7 @@ namespace TerrainTest.Gui
             _menu.Dispose();
             _menu = null;
             _vertexBuffer.Dispose();
+            _menuRenderTarget.Dispose();
             _effect = null;
         }
 

@@ -373,10 +373,11 @@ namespace TerrainTest.Gui
 
 		internal void Draw(GameTime gameTime, SpriteBatch spriteBatch)
 		{
-			// Drawing starts at the block's top: prompt first, then options downward, mirroring
-			// the upward stacking done in the constructor.
+			// Drawing starts at the block's top: the background, then the prompt, then options
+			// downward, mirroring the upward stacking done in the constructor.
 			Vector2 position = _menuPosition;
 
+            spriteBatch.Draw(_menuBackground, _boundingBox, Color.White);
 			if (!string.IsNullOrEmpty(_settings.Prompt))
 			{
 				spriteBatch.DrawString(_font, _settings.Prompt, position, _promptColour);
@@ -385,7 +386,6 @@ namespace TerrainTest.Gui
 				position.Y+= size.Y;
 			}
 			
-            spriteBatch.Draw(_menuBackground, _boundingBox, Color.White);
             int particleIndex = -1;
 			for (int n = 0; n != _settings.Option.Count; ++n)
 			{

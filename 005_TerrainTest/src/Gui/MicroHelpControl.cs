@@ -606,8 +606,8 @@ namespace TerrainTest.Gui
                 if (tc._position.X < topLeft.X)
                     topLeft.X = tc._position.X;
 
-                if (tc._position.Y > topLeft.Y)
-                    topLeft.Y = tc._position.Y;
+                if (tc._position.Y + _lineHeightOffset > topLeft.Y)
+                    topLeft.Y = tc._position.Y + _lineHeightOffset;
             }
 
             _microhelpbackgroundRect.X = (int)topLeft.X;

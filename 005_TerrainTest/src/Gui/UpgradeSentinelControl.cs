@@ -567,6 +567,14 @@ namespace TerrainTest.Gui
             _currentItemRender.Dispose();
 
             _shadowRenderTarget.Dispose();
+            if (_models != null)
+            {
+                foreach (SimpleModel model in _models)
+                {
+                    if (model != null)
+                        model.Dispose();
+                }
+            }
             if (_possibleUpgradeTexture != null)
             {
                 for (int it = 0; it != 4; ++it)

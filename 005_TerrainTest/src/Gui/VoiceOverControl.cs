@@ -47,7 +47,8 @@ namespace TerrainTest.Gui
         Vector2 _origin;
         float _rotation;
         /// <summary>
-        /// Music volume saved before muting, restored when a stage advances or the script ends.
+        /// Music volume saved before muting, restored when a stage advances, the script ends or the
+        /// control is disposed.
         /// </summary>
         float _startingMusicVolume;
         MultiTerrain.Log.SimManager _simulation;
@@ -120,6 +121,7 @@ namespace TerrainTest.Gui
                     // so a silent stage leaves an earlier sound playing.
                     if (!String.IsNullOrEmpty(_settings.Script[_stage - 1].SoundToPlay) && _currentSound != null) {
                         _currentSound.Stop();
+                        _currentSound.Dispose();
                     }
                 }
 
@@ -352,7 +354,16 @@ namespace TerrainTest.Gui
             set { _position = value; }
         }
 
-        public void Dispose() { }
+        /// <summary>
+        /// Releases the last stage's sound and gives the music back its volume, as the end of the
+        /// script does.
+        /// </summary>
+        public void Dispose() {
+            if (_currentSound != null) {
+                _currentSound.Dispose();
+            }
+            SoundManager.Instance().MusicVolume(_startingMusicVolume);
+        }
 
         public bool IsActive() {
             return false;
@@ -464,10 +475,10 @@ namespace TerrainTest.Gui
 
         /// <summary>
         /// The fraction of the stage that has elapsed. For example, 3 s into a 6 s stage gives 0.5;
-        /// the value is not clamped, so it goes above 1 once the stage length has passed.
+        /// it stays at 1 once the stage length has passed.
         /// </summary>
         private float stageTimePercentage(GameTime gameTime) {
-            return (float)((gameTime.TotalGameTime - _stageStartTime).TotalSeconds / _stageLength.TotalSeconds);
+            return MathHelper.Min(1f, (float)((gameTime.TotalGameTime - _stageStartTime).TotalSeconds / _stageLength.TotalSeconds));
         }
     }
 }
