@@ -101,7 +101,7 @@ namespace MultiTerrain.Log
                         // asset name, which, as on the WithMessage path at the end, is loaded
                         // only when it is not empty.
                         DesiredUserMessage message = new DesiredUserMessage(_action.SetVariableTrue, _action.SetVariableFalse);
-                        if (!String.IsNullOrEmpty(message.Sound)) message.SoundEffect = _condition.Race.Simulation.Terrain.Content.Load < SoundEffect>(message.Sound);
+                        if (message.wantsToPlaySound) message.SoundEffect = _condition.Race.Simulation.Terrain.Content.Load < SoundEffect>(message.Sound);
                         _condition.Race.Simulation.addUserMessage(message);
                     }
                     break;
