@@ -64,9 +64,9 @@ namespace StackRen
         }
 
         // This constructor should prepare for nothing...
-        public Particle(Texture2D text, CheckCollisions doChecks)
+        public Particle(Texture2D texture, CheckCollisions doChecks)
         {
-            _texture = text;
+            _texture = texture;
             _sourceRectangle = new Rectangle(0, 0,
                 _texture.Width, _texture.Height);
             _origin = new Vector2(_texture.Width / 2, _texture.Height / 2);
@@ -107,10 +107,8 @@ namespace StackRen
 
         public void Draw(SpriteBatch sp, GameTime gt)
         {
-            float progress;
-            TimeSpan ttgalacktika = gt.TotalGameTime;
-            progress = (float)(
-                (ttgalacktika.TotalSeconds - _startTime.TotalSeconds) /
+            float progress = (float)(
+                (gt.TotalGameTime.TotalSeconds - _startTime.TotalSeconds) /
                 _duration.TotalSeconds);
 
             // have we died?
