@@ -493,7 +493,7 @@ namespace MultiTerrain.Log
             }
             if (this._behaviour != null)
             {
-                ((Behaviour)this._behaviour).ActorShotByProjectile(projectile);
+                this._behaviour.ActorShotByProjectile(projectile);
             }
 
             SimManager.ProjectileManager.PlayBodyHitSound(_position);
@@ -758,15 +758,13 @@ namespace MultiTerrain.Log
 
 
             // A fraction of 0.5 blends Red and Green equally.
-            var c = Color.Lerp(Color.Red, Color.Green, f);
-            return c;
+            return Color.Lerp(Color.Red, Color.Green, f);
         }
 
         internal float HealthFraction()
         {
             // The fraction is negative once hp has dropped below zero.
-            float f = (float)_hp / (float)_maxHP;
-            return f;
+            return (float)_hp / (float)_maxHP;
         }
 
         public bool WantsDebris()
