@@ -42,9 +42,9 @@ namespace MultiTerrain.Log
             TestRayOrigin.Y = 50f;
             TestRayOrigin.Z = ad.Position.Y;
             RigidBody rb;
-            JVector _torsoNormal;
+            JVector normal;
             float fraction;
-            bool hit = _world.CollisionSystem.Raycast(TestRayOrigin, JVector.Down * 100f, null, out rb, out _torsoNormal, out fraction);
+            bool hit = _world.CollisionSystem.Raycast(TestRayOrigin, JVector.Down * 100f, null, out rb, out normal, out fraction);
             if (hit)
             {
                 position.Y = TestRayOrigin.Y - (fraction * 100f);
@@ -393,9 +393,9 @@ namespace MultiTerrain.Log
             else
             {
                 CompoundShape.TransformedShape leftSide = new CompoundShape.TransformedShape(bs1, JMatrix.Identity, JVector.Zero);
-                CompoundShape.TransformedShape rightSide = new CompoundShape.TransformedShape(bs2, JMatrix.Identity, JVector.Up * chassis_top);
+                CompoundShape.TransformedShape topSide = new CompoundShape.TransformedShape(bs2, JMatrix.Identity, JVector.Up * chassis_top);
 
-                CompoundShape.TransformedShape[] tsArray = new CompoundShape.TransformedShape[] { leftSide, rightSide };
+                CompoundShape.TransformedShape[] tsArray = new CompoundShape.TransformedShape[] { leftSide, topSide };
                 chassis = new CompoundShape(tsArray);
             }
 
@@ -631,8 +631,8 @@ namespace MultiTerrain.Log
                 rotated.X = (float)Math.Sin(f1) * 2;
                 rotated.Y = 4;
                 rotated.Z = (float)Math.Cos(f1) * 2;
-                Vector3 channel = new Vector3(rotated.X + (rigidBody.Position.X), rotated.Y + (rigidBody.Position.Y) , rotated.Z + (rigidBody.Position.Z));
-                Actor debrisSplinter = new Actor(null, channel, 0f, DebrisSplinterActorDefinition);
+                Vector3 splinterPosition = new Vector3(rotated.X + (rigidBody.Position.X), rotated.Y + (rigidBody.Position.Y) , rotated.Z + (rigidBody.Position.Z));
+                Actor debrisSplinter = new Actor(null, splinterPosition, 0f, DebrisSplinterActorDefinition);
                 BehaviourExpireActor beActorExpire = new BehaviourExpireActor(debrisSplinter, 3);
                 debrisSplinter.SetBehaviour(beActorExpire);
                 debrisSplinter.GenerateSmoke = true;
@@ -770,7 +770,7 @@ namespace MultiTerrain.Log
             SimpleModel rightleg = sentinel.CreateSimpleModelFromBodyPart(Sentinel.BodyPart.RightLeg);
             SimpleModel body = sentinel.CreateSimpleModelFromBodyPart(Sentinel.BodyPart.Body);
             Actor aTorso = null, aLeftLeg = null, aRightLeg = null, aBody = null;
-            TrackOffset torsoOffset = TrackOffset.None;
+            TrackOffset trackOffset = TrackOffset.None;
             switch (ad.Sentinel.TorsoType)
             {
                 case TorsoType.Turret:
@@ -795,30 +795,30 @@ namespace MultiTerrain.Log
                 case BodyType.SimpleRobotBoostOne:
                 case BodyType.SimpleRobotBoostTwo:
                 case BodyType.HoverTank:
-                    torsoOffset = TrackOffset.Little;
+                    trackOffset = TrackOffset.Little;
                     aBody = CreateActorFromModel(body, ad, new BoxShape(1f, 1f, 1f));
                     body.OffsetTranslation = Vector3.Down * 0.5f;
                     break;
                 case BodyType.Tanker:
                     aBody = CreateActorFromModel(body, ad, new BoxShape(2f, 2f, 5f));
-                    torsoOffset = TrackOffset.Little; 
+                    trackOffset = TrackOffset.Little; 
                     break;
                 case BodyType.SmallTank:
                     aBody = CreateActorFromModel(body, ad, new BoxShape(2f, 1f, 4f));
                     body.OffsetTranslation = Vector3.Down * 0.5f;
-                    torsoOffset = TrackOffset.Big;
+                    trackOffset = TrackOffset.Big;
                     break;
                 case BodyType.MediumTank:
                     aBody = CreateActorFromModel(body, ad, new BoxShape(4f, 3.25f, 6f));
                     body.OffsetTranslation = Vector3.Down * 1.5f;
-                    torsoOffset = TrackOffset.Big;
+                    trackOffset = TrackOffset.Big;
                     break;
                 case BodyType.Truck:
                     aBody = CreateActorFromModel(body, ad, new BoxShape(2f, 2.5f, 4f));
-                    torsoOffset = TrackOffset.Big;
+                    trackOffset = TrackOffset.Big;
                     break;
             }
-            switch (torsoOffset)
+            switch (trackOffset)
             {
                 case TrackOffset.Big:
                     aLeftLeg = CreateActorFromModel(leftleg, ad, new BoxShape(3.5f, 1.5f, 1f));
