@@ -443,10 +443,6 @@ namespace MultiTerrain.Log
             lg.AssignBody(tank);
         }
 
-        private void crapHolder()
-        {
-        }
-
         private void CheckAndCreateBehaviour(Actor a, ActorDefinition ad)
         {
             if (ad.AI == null) return;
