@@ -112,7 +112,7 @@ namespace MultiTerrain.Log
             LogSentinel computer = a as LogSentinel;
             if (active)
             {
-                bool hitTheRightButton = false;
+                bool moveNearer = false;
                 if (_currentTarget == null)
                 {
                     DeactivateGuns(gameTime);
@@ -123,11 +123,11 @@ namespace MultiTerrain.Log
                 {
                     LogWeapon.CheckToFireResult shouldFire = CheckToFire();
 
-                    hitTheRightButton = (shouldFire == LogWeapon.CheckToFireResult.Success) || (shouldFire == LogWeapon.CheckToFireResult.TooFar);
+                    moveNearer = (shouldFire == LogWeapon.CheckToFireResult.Success) || (shouldFire == LogWeapon.CheckToFireResult.TooFar);
 
                     if (shouldFire == LogWeapon.CheckToFireResult.TooFar && isPassiveTargetSelection(_targetSelectionType))
                     {
-                        hitTheRightButton = false;
+                        moveNearer = false;
                         this.removeCurrentTarget();
                     }
                 }
@@ -139,7 +139,7 @@ namespace MultiTerrain.Log
                     bool moveArms = gameTime.TotalGameTime > _nextDecisionTime;
                     if (moveTorsoOnly || moveArms)
                     {
-                        DetermineSteeringToTarget(gameTime, hitTheRightButton, df, moveTorsoOnly && !moveArms);
+                        DetermineSteeringToTarget(gameTime, moveNearer, df, moveTorsoOnly && !moveArms);
                     }
                     else
                     {
