@@ -231,7 +231,7 @@ namespace MultiTerrain.Log
                 float toCircleLocLengthSquared = circleLoc.LengthSquared();
                 float toMovingLocLengthSquared = movingCircleLoc.LengthSquared();
                 bool outOfRange = toCircleLocLengthSquared > _range2 ? true : moveNearer;
-                float absAngle = (float)Math.Abs(angle);
+                float absAngle = Math.Abs(angle);
                 bool shouldTurn = absAngle > MathHelper.ToRadians(2f);
                 bool moveForward = false;
 

@@ -99,7 +99,7 @@ namespace MultiTerrain.Log
             float movingTargetSpeedSquared = movingLoc.LengthSquared();
             bool outOfDefaultRange = toCircleLocLengthSquared > howFar;
             const float shouldMove = 1f;
-            float absAngle = (float)Math.Abs(angle);
+            float absAngle = Math.Abs(angle);
             bool shouldTurn = absAngle > MathHelper.ToRadians(2f);
             bool moveForward = false;
 
