@@ -49,8 +49,8 @@ namespace MultiTerrain.Log
 
                 if (_currentIndex < _locations.Count)
                 {
-                    Vector2 betterLoc = _locations[_currentIndex];
-                    Vector2 circleLoc = new Vector2(betterLoc.X - a.Position.X, betterLoc.Y - a.Position.Z);
+                    Vector2 waypoint = _locations[_currentIndex];
+                    Vector2 circleLoc = new Vector2(waypoint.X - a.Position.X, waypoint.Y - a.Position.Z);
                     if (circleLoc.LengthSquared() < 25)
                     {
                         _currentIndex++;
@@ -87,9 +87,9 @@ namespace MultiTerrain.Log
         {
             double delayMilliseconds = 500;
             Actor computer = this.Actor;
-            Vector3 betterLoc = new Vector3(_locations[_currentIndex].X, 0f, _locations[_currentIndex].Y);
-            float angle = computer.RequiredTurnAngle(betterLoc);
-            Vector2 circleLoc = new Vector2(betterLoc.X - computer.Position.X, betterLoc.Z - computer.Position.Z);
+            Vector3 waypoint = new Vector3(_locations[_currentIndex].X, 0f, _locations[_currentIndex].Y);
+            float angle = computer.RequiredTurnAngle(waypoint);
+            Vector2 circleLoc = new Vector2(waypoint.X - computer.Position.X, waypoint.Z - computer.Position.Z);
             Vector3 movingLoc = computer.Body.LinearVelocity.ToXNAVector();
             Vector2 movingCircleLoc = new Vector2(circleLoc.X - movingLoc.X, circleLoc.Y - movingLoc.Z);
             const float howFar = 2f;
@@ -188,18 +188,18 @@ namespace MultiTerrain.Log
 
         private void SetMarkerCoordinates()
         {
-            Vector3 betterLoc = new Vector3(_locations[_currentIndex].X, 0f, _locations[_currentIndex].Y);
+            Vector3 waypoint = new Vector3(_locations[_currentIndex].X, 0f, _locations[_currentIndex].Y);
             JVector jvFrom;
-            jvFrom.X = betterLoc.X;
+            jvFrom.X = waypoint.X;
             jvFrom.Y = 50;
-            jvFrom.Z = betterLoc.Z;
+            jvFrom.Z = waypoint.Z;
             RigidBody bodyThatWasHit;
             JVector whereBodyWasPierced;
             float dataToProduceFrac;
             bool hitSomething = this.Actor.SimManager.World.CollisionSystem.Raycast(jvFrom, JVector.Down * 100f, null, out bodyThatWasHit, out whereBodyWasPierced, out dataToProduceFrac);
             if (hitSomething)
             {
-                betterLoc.Y = jvFrom.Y - (dataToProduceFrac * 100f);
+                waypoint.Y = jvFrom.Y - (dataToProduceFrac * 100f);
             }
             if (this._markerInWorld)
             {
@@ -208,7 +208,7 @@ namespace MultiTerrain.Log
                     this.Actor.SimManager.RemoveHUDMarker(this._marker.LocalTransform.Translation);
                 }
             }
-            this._marker.LocalTransform = Matrix.CreateTranslation(betterLoc);
+            this._marker.LocalTransform = Matrix.CreateTranslation(waypoint);
             if(!this._markerInWorld)
             {
                 this.Actor.SimManager.Terrain.AddRenderable(this._marker);
