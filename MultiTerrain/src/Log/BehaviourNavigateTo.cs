@@ -194,12 +194,12 @@ namespace MultiTerrain.Log
             jvFrom.Y = 50;
             jvFrom.Z = waypoint.Z;
             RigidBody bodyThatWasHit;
-            JVector whereBodyWasPierced;
-            float dataToProduceFrac;
-            bool hitSomething = this.Actor.SimManager.World.CollisionSystem.Raycast(jvFrom, JVector.Down * 100f, null, out bodyThatWasHit, out whereBodyWasPierced, out dataToProduceFrac);
+            JVector normal;
+            float fraction;
+            bool hitSomething = this.Actor.SimManager.World.CollisionSystem.Raycast(jvFrom, JVector.Down * 100f, null, out bodyThatWasHit, out normal, out fraction);
             if (hitSomething)
             {
-                waypoint.Y = jvFrom.Y - (dataToProduceFrac * 100f);
+                waypoint.Y = jvFrom.Y - (fraction * 100f);
             }
             if (this._markerInWorld)
             {
