@@ -10,7 +10,7 @@ namespace MultiTerrain.Log
 
         }
 
-        public override void DoUpdate(GameTime gameTime, bool paused)
+        public override void DoUpdate(GameTime gameTime, bool active)
         {
         }
     }
