@@ -1,6 +1,6 @@
 /*
  * Orders actors by their distance from a fixed origin actor, for use with a list sort. Only the
- * Nearest selection type orders anything; any other type reports every pair as equal.
+ * Closest selection type orders anything; any other type reports every pair as equal.
  */
 using System;
 using System.Collections.Generic;
