@@ -8,7 +8,7 @@ using Render = MultiTerrain.Render;
 namespace MultiTerrain.Log
 {
     //via Gang of Four's "Observer"
-    //we shall keep track of certain Actors for our defeat/victory condition on performances
+    //we shall keep track of certain Actors for our defeat/victory condition on levels
 #pragma warning disable 660,661
     class Condition : IObserver, IDisposable
 #pragma warning restore 660,661
@@ -40,7 +40,7 @@ namespace MultiTerrain.Log
         {
             bool result = false;
 
-            //any tied actors found after the performance begins
+            //any tied actors found after the level begins
             if (_bindActorsRequired)
             {
                 if (!string.IsNullOrEmpty(_condition.StringValue))
