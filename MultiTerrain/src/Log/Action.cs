@@ -142,9 +142,7 @@ namespace MultiTerrain.Log
                               Actor act = _condition.Race.Simulation.MatchingActorByName(s);
                               if (act != null)
                               {
-                                  BehaviourExpireActor rf = new BehaviourExpireActor(act, delay);
-
-                                  act.SetBehaviour(rf);
+                                  act.SetBehaviour(new BehaviourExpireActor(act, delay));
                                   delay++;
                               }
                           });
@@ -206,9 +204,9 @@ namespace MultiTerrain.Log
                         for (int n = 0; n < _action.ReinforcementsPiecesSettings.Count-1; n+=2)
                         {
                             ResearchTree.ResearchItem.ResearchType tp = (ResearchTree.ResearchItem.ResearchType)int.Parse(_action.ReinforcementsPiecesSettings[n]);
-                            int lvel = int.Parse(_action.ReinforcementsPiecesSettings[n + 1]);
+                            int level = int.Parse(_action.ReinforcementsPiecesSettings[n + 1]);
 
-                            _condition.Race.Simulation.setItemToResearched(tp, lvel);     
+                            _condition.Race.Simulation.setItemToResearched(tp, level);     
                         }
 
                     }
@@ -227,14 +225,14 @@ namespace MultiTerrain.Log
                             if (_action.AI != null) wdef.AI = _action.AI;
 
                             List<Actor> actl = _condition.Race.Simulation.ActorFactory.CreateActor(wdef);
-                            foreach (Actor tff in actl)
+                            foreach (Actor spawned in actl)
                             {
-                                _condition.Race.Simulation.Add(tff);
-                                _condition.Race.Simulation.postLoadfixupActor(tff);
+                                _condition.Race.Simulation.Add(spawned);
+                                _condition.Race.Simulation.postLoadfixupActor(spawned);
                                 // Each created actor also queues a RemoveDebrisActor action for
                                 // its name on a timer 60 seconds past the current game time, so a
                                 // definition that creates several actors queues several removals.
-                                tff.PostCompleteLoadFixup();
+                                spawned.PostCompleteLoadFixup();
 
                                 // a racey action to remove the actors spawned 
                                 _condition.Race.addActionWithCondition(new Render.Action() { ActionToApply = Render.Action.ActionType.RemoveDebrisActor, ReinforcementsPiecesSettings = new List<string>() { s }, Condition = new Render.Condition() { CheckType = Render.Condition.Check.Timer, IntValue = (int)_condition.Race.Simulation.GameTimeSeconds() + 60 } });
