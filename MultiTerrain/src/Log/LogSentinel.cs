@@ -299,8 +299,8 @@ namespace MultiTerrain.Log
                 }
             }
 
-            bool fireBothArms = (currentMouseState.LeftButton == ButtonState.Pressed) || inputState.IsButtonDown(Buttons.A, _playerIndex, out controllingPlayer) || inputState.IsButtonDown(Buttons.X, _playerIndex, out controllingPlayer);
-            bool fireRightArm = fireBothArms;
+            bool fireLeftArm = (currentMouseState.LeftButton == ButtonState.Pressed) || inputState.IsButtonDown(Buttons.A, _playerIndex, out controllingPlayer) || inputState.IsButtonDown(Buttons.X, _playerIndex, out controllingPlayer);
+            bool fireRightArm = fireLeftArm;
 
             _zoomDirection = (currentMouseState.RightButton == ButtonState.Pressed) || inputState.IsButtonDown(Buttons.B, _playerIndex, out controllingPlayer) ? ZoomDirection.Magnify : ZoomDirection.ZoomOut;
             switch (_firingMode)
@@ -308,7 +308,7 @@ namespace MultiTerrain.Log
                 case FiringMode.Linked:
                     if (_sentinel.HasLeftArm)
                     {
-                        _leftArm.WantsToFire = fireBothArms;
+                        _leftArm.WantsToFire = fireLeftArm;
                     }
                     if (_sentinel.HasRightArm)
                     {
@@ -318,7 +318,7 @@ namespace MultiTerrain.Log
                 case FiringMode.LeftOnly:
                     if (_sentinel.HasLeftArm)
                     {
-                        _leftArm.WantsToFire = fireBothArms;
+                        _leftArm.WantsToFire = fireLeftArm;
                     }
                     break;
                 case FiringMode.RightOnly:
@@ -348,8 +348,8 @@ namespace MultiTerrain.Log
             Vector2 movementVector = inputState.PlayerThumbStickMoveVector(_playerIndex);
 
             throttle = inputState.ThrottleValue(_playerIndex) - inputState.BrakeValue(_playerIndex);
-            bool turnWithThrotting = (0.56f < movementVector.LengthSquared());
-            if (turnWithThrotting)
+            bool turnWithThrottling = (0.56f < movementVector.LengthSquared());
+            if (turnWithThrottling)
             {
                 turn = -movementVector.X * MathHelper.ToRadians(30.0f);
             }
@@ -493,10 +493,10 @@ namespace MultiTerrain.Log
             float estimateHeight = _sentinel.Terrain.HeightAt(pX, pZ, out estimateNormal);
             estimateNormal.Normalize();
             double normalAngle = System.Math.Acos(Vector3.Dot(estimateNormal, Vector3.Down));
-            Vector3 estimateLocaation = new Vector3(pX, estimateHeight, pZ);
+            Vector3 estimateLocation = new Vector3(pX, estimateHeight, pZ);
             if (normalAngle * 180.0f / System.Math.PI < 45.0)
             {
-                SetPosition(estimateLocaation);
+                SetPosition(estimateLocation);
                 return true;
             }
             return false;
