@@ -408,10 +408,10 @@ namespace MultiTerrain.Log
             {
                 if (a is LogSentinel)
                 {
-                    LogSentinel logSentinal = a as LogSentinel;
-                    if (_playerControlledSentinel == null && logSentinal.RaceColor == _localPlayerRace)
+                    LogSentinel logSentinel = a as LogSentinel;
+                    if (_playerControlledSentinel == null && logSentinel.RaceColor == _localPlayerRace)
                     {
-                        _playerControlledSentinel = logSentinal;
+                        _playerControlledSentinel = logSentinel;
 
                     }
                 }
@@ -666,8 +666,7 @@ namespace MultiTerrain.Log
         {
             foreach (Actor actor in _actors)
             {
-                bool isDead = actor.isDead();
-                if (isDead)
+                if (actor.isDead())
                 {
                     _actorsToRemove.Add(actor);
                 }
@@ -705,8 +704,7 @@ namespace MultiTerrain.Log
 
         public static SimManager Create(Game game, String root)
         {
-            SimManager sim = new SimManager(game, game.Content, root);
-            return sim;
+            return new SimManager(game, game.Content, root);
         }
 
         public void ProcessInput(float amount, TomlinCraftEngine.Common.InputState inputState)
@@ -969,9 +967,9 @@ namespace MultiTerrain.Log
             return null;
         }
 
-        internal void addUserMessage(DesiredUserMessage dum)
+        internal void addUserMessage(DesiredUserMessage message)
         {
-            _desiredMessages.Add(dum);
+            _desiredMessages.Add(message);
         }
 
         public bool hasUserMessage()
@@ -981,9 +979,9 @@ namespace MultiTerrain.Log
 
         public DesiredUserMessage popDesiredUserMessage()
         {
-            DesiredUserMessage dum = _desiredMessages.First();
+            DesiredUserMessage message = _desiredMessages.First();
             _desiredMessages.RemoveAt(0);
-            return dum;
+            return message;
         }
 
         internal void AddVisibleCountDownClock(string label, int seconds)
@@ -1071,8 +1069,7 @@ namespace MultiTerrain.Log
 
         internal void AddHUDMarker(Vector3 pos, IngameHUDIconType ingameHUDIconType)
         {
-            HUDMarker hm = new HUDMarker(pos, ingameHUDIconType);
-            _hudIcons.Add(pos, hm);
+            _hudIcons.Add(pos, new HUDMarker(pos, ingameHUDIconType));
         }
 
         internal void RemoveHUDMarker(Vector3 pos)
@@ -1198,7 +1195,7 @@ namespace MultiTerrain.Log
             if (a.HasBody)
             {
                 JVector raypos = a.Body.Position;
-                raypos.Y = (float)50;
+                raypos.Y = 50;
 
                 float fraction;
                 RigidBody body;
