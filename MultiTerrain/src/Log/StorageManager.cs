@@ -357,8 +357,7 @@ namespace MultiTerrain.Log
             {
                 return null;
             }
-            SaveGameDataRecentComparer dgdc = new SaveGameDataRecentComparer();
-            potential.Sort(dgdc);
+            potential.Sort(new SaveGameDataRecentComparer());
 
             return potential.Last();    // Returns most recent
         }
@@ -393,8 +392,7 @@ namespace MultiTerrain.Log
             {
                 return null;
             }
-            SaveGameDataRecentComparer dgdc = new SaveGameDataRecentComparer();
-            potential.Sort(dgdc);
+            potential.Sort(new SaveGameDataRecentComparer());
             potential.Reverse();
 
             return potential;
