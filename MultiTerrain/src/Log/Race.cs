@@ -58,7 +58,7 @@ namespace MultiTerrain.Log
             public Statistics(Race race)
             {
                 _race = race;
-                SentinelKills = new int[9];
+                SentinelKills = new int[(int)BodyType.MAX];
                 FriendlyFire = 0;
                 TotalKills = 0;
             }
@@ -219,12 +219,10 @@ namespace MultiTerrain.Log
 
         internal RaceSaveGameData populateRaceSaveGameData()
         {
-            var ret
-                = new RaceSaveGameData()
+            return new RaceSaveGameData()
                 {
                     Colour = _colour
                 };
-            return ret;
         }
 
         public bool CanSpendBuildPoints(int p)
