@@ -364,8 +364,8 @@ namespace MultiTerrain.Log
       {
         if (body.Tag != null)
         {
-          Actor thisActor = body.Tag as Actor;
-          if (thisActor != null && thisActor == actor)
+          Actor hitActor = body.Tag as Actor;
+          if (hitActor != null && hitActor == actor)
           {
             result = CheckToFireResult.Success;
           }
