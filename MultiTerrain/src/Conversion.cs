@@ -1,5 +1,5 @@
 /*
- * Converts vectors and matrices between XNA and the Jitter stand-in. Both are right-handed and work on
+ * Converts vectors and matrices between XNA and Jitter. Both are right-handed and work on
  * row vectors, so components carry over unchanged; ToJitterMatrix keeps only the rotation part.
  */
 using Jitter.LinearMath;

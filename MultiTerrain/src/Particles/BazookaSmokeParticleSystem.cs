@@ -1,4 +1,4 @@
-// The bazooka smoke particle system: settings written from its caller in ProjectileManager, which
+// The bazooka smoke particle system, to which ProjectileManager
 // adds one particle per frame at the position of each flying missile, leaving a trail.
 using System;
 using Microsoft.Xna.Framework;

@@ -1,4 +1,4 @@
-// The explosion particle system: settings written from its callers in ProjectileManager, which adds
+// The explosion particle system, to which ProjectileManager adds
 // a handful of particles per point of an explosion grid and one per frame behind a flame projectile.
 using System;
 using Microsoft.Xna.Framework;

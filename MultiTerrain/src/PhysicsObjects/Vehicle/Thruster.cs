@@ -1,4 +1,4 @@
-// DefaultHoverTank's thruster, written from its callers.
+// DefaultHoverTank's thruster.
 using Jitter;
 using Jitter.Dynamics;
 using Jitter.LinearMath;

@@ -1,4 +1,4 @@
-// DefaultTank's wheel: a raycast wheel on a spring, written from its callers (DefaultTank, ActorFactory, LogSentinel).
+// DefaultTank's wheel: a raycast wheel on a spring.
 using Jitter;
 using Jitter.Collision;
 using Jitter.Dynamics;

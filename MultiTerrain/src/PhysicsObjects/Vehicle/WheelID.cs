@@ -1,4 +1,4 @@
-// Indexes of DefaultHoverTank's four thrusters, written from its callers.
+// Indexes of DefaultHoverTank's four thrusters.
 namespace MultiTerrain.PhysicsObjects.Vehicle
 {
     public enum WheelID
