@@ -570,11 +570,11 @@ namespace MultiTerrain
 					this.ReleaseProjectile(i);
 				}
 			}
-			_bazookaSmokeParticleSystem.FreeAllparticles();
-			_explosionSmokeParticleSystem.FreeAllparticles();
-			_orangeSmokeParticleSystem.FreeAllparticles();
-			explosionParticleSystem.FreeAllparticles();
-			_plasmaSmokeParticleSystem.FreeAllparticles();
+			_bazookaSmokeParticleSystem.FreeAllParticles();
+			_explosionSmokeParticleSystem.FreeAllParticles();
+			_orangeSmokeParticleSystem.FreeAllParticles();
+			explosionParticleSystem.FreeAllParticles();
+			_plasmaSmokeParticleSystem.FreeAllParticles();
 		}
 
 		public void AddBurningSmoke(Microsoft.Xna.Framework.Vector3 position, 

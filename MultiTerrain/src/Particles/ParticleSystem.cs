@@ -157,7 +157,7 @@ namespace MultiTerrain.Particles
             _firstFree = next;
         }
 
-        public void FreeAllparticles()
+        public void FreeAllParticles()
         {
             _firstActive = _firstNew = _firstFree = 0;
             _currentTime = 0;
