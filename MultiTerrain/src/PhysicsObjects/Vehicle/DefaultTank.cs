@@ -135,11 +135,11 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
         /// </summary>
         public void AdjustWheelValues()
         {
-            float seperate = this.Mass / wheels.Length;
+            float separate = this.Mass / wheels.Length;
             foreach (Wheel wheel in wheels)
             {
-                wheel.Inertia = 0.5f * (wheel.Radius * wheel.Radius) * seperate;
-                wheel.Spring = seperate * world.Gravity.Length() / (wheel.WheelTravel * springFrac);
+                wheel.Inertia = 0.5f * (wheel.Radius * wheel.Radius) * separate;
+                wheel.Spring = separate * world.Gravity.Length() / (wheel.WheelTravel * springFrac);
                 wheel.Damping = 2.0f * (float)Math.Sqrt(wheel.Spring * this.Mass) * 0.25f * dampingFrac;
                 wheel.ModelOwnGroundCollisions = true;
             }
