@@ -216,9 +216,9 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
         private void ModelAsBlockPreStep(float timestep)
         {
             float velo = this.LinearVelocity.Length();
-            JVector driveDir = JVector.Transform(JVector.Up, this.Orientation);
+            JVector upDir = JVector.Transform(JVector.Up, this.Orientation);
 
-            JVector rayDir = -2.0f * driveDir;
+            JVector rayDir = -2.0f * upDir;
 
             RigidBody body; JVector normal; float frac;
 
@@ -288,10 +288,10 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
             }
             else
             {
-                JVector driveDir = JVector.Transform(JVector.Up, this.Orientation);
+                JVector upDir = JVector.Transform(JVector.Up, this.Orientation);
 
                 // Short ray of half a wheel radius along the body's negative up axis.
-                JVector rayDir = -this.wheels[0].Radius / 2.0f * driveDir;
+                JVector rayDir = -this.wheels[0].Radius / 2.0f * upDir;
 
                 JVector backWheelP, frontWheelP;
 
