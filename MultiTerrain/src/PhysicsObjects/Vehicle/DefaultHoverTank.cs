@@ -255,7 +255,7 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
             float frac = float.MaxValue;
             RigidBody body;
             JVector downaccentuated;
-            JVector extset;
+            JVector offset;
             JVector bodypos; // absolute position of mass point
 
             // The ray direction is 20 units long, so a hit fraction of 1 or less means ground
@@ -289,8 +289,8 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
                 float liftfactorsum = 0f;
                 for (int i = 0; i < positions.Length; i++)
                 {
-                    extset = JVector.Transform(positions[i], Orientation);
-                    bodypos = JVector.Add(extset, Position);
+                    offset = JVector.Transform(positions[i], Orientation);
+                    bodypos = JVector.Add(offset, Position);
 
                     bool dolift = true;
                     // Each of N points receives 1/N of the Flow push at the centre of mass and 1/N
