@@ -50,15 +50,15 @@ namespace MultiTerrain.Particles
 			{
 				Vector3 velocity = (newPosition - previousPosition) / dt;
 
-				float particlesToEmit = timeLeftOver + dt;
+				float timeToSpend = timeLeftOver + dt;
 
 				float timeToMove = -timeLeftOver;
 
-				while (particlesToEmit > timeBetweenParticles)
+				while (timeToSpend > timeBetweenParticles)
 				{
 					timeToMove += timeBetweenParticles;
 
-					particlesToEmit -= timeBetweenParticles;
+					timeToSpend -= timeBetweenParticles;
 
 					float amountInFrame = timeToMove / dt;
 
@@ -75,7 +75,7 @@ namespace MultiTerrain.Particles
 					particleSystem.AddParticle(position, velocity);
 				}
 
-				this.timeLeftOver = particlesToEmit;
+				this.timeLeftOver = timeToSpend;
 			}
 
 			previousPosition = newPosition;
