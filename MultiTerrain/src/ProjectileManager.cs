@@ -494,9 +494,9 @@ namespace MultiTerrain
 					pro_vel * amount, _raycast, out body_result, out normal, out frac))
 			{
 				//look for terrain
-				TerrainShape gsIE;	
+				TerrainShape terrainShape;	
 				Actor ai;
-				if((gsIE = (body_result.Shape as TerrainShape)) != null)
+				if((terrainShape = (body_result.Shape as TerrainShape)) != null)
 				{
 					_projectilePool[x].Hit(oldPos + frac * amount *
 							_projectilePool[x].Velocity);
