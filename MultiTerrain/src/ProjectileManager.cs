@@ -372,7 +372,7 @@ namespace MultiTerrain
 				if(res)
 				{
 					// grows with the overlap: BasicTTL where the blast reaches its radius deep
-					dam = ((float)BasicTTL * pen / 5.0f);
+					dam = (BasicTTL * pen / 5.0f);
 					ab.TakeDamage((int)dam);
 					if (!body.IsStatic && body.IsParticle == false)
 					{
