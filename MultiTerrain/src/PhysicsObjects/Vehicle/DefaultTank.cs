@@ -293,20 +293,20 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
                 // Short ray of half a wheel radius along the body's negative up axis.
                 JVector rayDir = -this.wheels[0].Radius / 2.0f * upDir;
 
-                JVector backWheelP, frontWheelP;
+                JVector leftWheelP, rightWheelP;
 
                 // Midpoints between wheels 0 and 2 and between wheels 1 and 3 are the ray origins
                 // for each pair.
-                backWheelP = this.wheels[0].GetWorldPosition();
-                backWheelP += this.wheels[2].GetWorldPosition();
-                backWheelP *= 0.5f;
+                leftWheelP = this.wheels[0].GetWorldPosition();
+                leftWheelP += this.wheels[2].GetWorldPosition();
+                leftWheelP *= 0.5f;
 
-                frontWheelP = this.wheels[1].GetWorldPosition();
-                frontWheelP += this.wheels[3].GetWorldPosition();
-                frontWheelP *= 0.5f;
+                rightWheelP = this.wheels[1].GetWorldPosition();
+                rightWheelP += this.wheels[3].GetWorldPosition();
+                rightWheelP *= 0.5f;
                 RigidBody body; JVector normal; float frac;
 
-                bool result = world.CollisionSystem.Raycast(backWheelP,
+                bool result = world.CollisionSystem.Raycast(leftWheelP,
                     rayDir, raycast, out body,
                     out normal, out frac);
 
@@ -325,7 +325,7 @@ namespace MultiTerrain.PhysicsObjects.Vehicle
                 this.wheels[2].PreStep(timestep);
 
 
-                result = world.CollisionSystem.Raycast(frontWheelP,
+                result = world.CollisionSystem.Raycast(rightWheelP,
                 rayDir, raycast, out body,
                 out normal, out frac);
 
