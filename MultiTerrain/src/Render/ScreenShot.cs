@@ -36,7 +36,7 @@ namespace MultiTerrain.Render
 					this._device.PresentationParameters.BackBufferFormat);
 		}
 
-		public void foo(RenderTarget2D source)
+		public void Save(RenderTarget2D source)
 		{
 			this._count++;
 			string fs = this._count.ToString();
@@ -46,7 +46,7 @@ namespace MultiTerrain.Render
 			stream.Dispose();
 		}
 
-		public void foo()
+		public void Save()
 		{
 			this._count++;
 			string fs = this._count.ToString();
