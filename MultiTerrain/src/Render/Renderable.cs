@@ -163,7 +163,7 @@ namespace MultiTerrain.Render
         public virtual void SetEffect(Effect ne)
         {
             if (_shadowEffect != null) _shadowEffect.Dispose();
-            _shadowEffect = (Effect)ne.Clone();
+            _shadowEffect = ne.Clone();
         }
 
         public Vector3 HeightVector
