@@ -602,8 +602,7 @@ namespace MultiTerrain.Render
                 // The weapon's UpDownRotation is applied about Y in arm bone space, then the arm
                 // bone and torso chain place it. The transform is stored even when the sentinel is
                 // not visible.
-                Matrix lamat = Matrix.CreateRotationY(_leftArm.UpDownRotation) * _torsoTransforms[_leftArmBoneIndex] * tMat;
-                _leftArm.LocalTransform = lamat;
+                _leftArm.LocalTransform = Matrix.CreateRotationY(_leftArm.UpDownRotation) * _torsoTransforms[_leftArmBoneIndex] * tMat;
                 if (visible)
                 {
                     // The weapon draws itself for the same pass, with the same matrices and shadow
@@ -614,8 +613,7 @@ namespace MultiTerrain.Render
 
             if (_rightArm != null)
             {
-                Matrix ramat = Matrix.CreateRotationY(_rightArm.UpDownRotation) * _torsoTransforms[_rightArmBoneIndex] * tMat;
-                _rightArm.LocalTransform = ramat;
+                _rightArm.LocalTransform = Matrix.CreateRotationY(_rightArm.UpDownRotation) * _torsoTransforms[_rightArmBoneIndex] * tMat;
                 if (visible)
                 {
                     _rightArm.Draw(device, gameTime, view, projection, lightViewProjection, createShadowMap);
