@@ -132,7 +132,7 @@ namespace MultiTerrain.Render
             
             if ( _parent != null  ) localTransform *= Matrix.CreateRotationY(_parent.LeftRightRotation) * Matrix.CreateTranslation(_parent.Position);
 
-            string technique = createShadowMap ? "CreateShadowMap" : "DrawWithShadowMap"; ;
+            string technique = createShadowMap ? "CreateShadowMap" : "DrawWithShadowMap";
 
             // Set on every draw and reset to counter-clockwise culling at the end, so one model's
             // culling choice does not carry into later draws.
