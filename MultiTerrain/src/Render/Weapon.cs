@@ -271,7 +271,7 @@ namespace MultiTerrain.Render
             // as launch point 0.
             _barrelFlame.LocalTransform = _transforms[_launchBoneIndex[0]] * LocalTransform;
 
-            // record launch positio 
+            // record launch position
             _launchPosition[0] = _barrelFlame.LocalTransform.Translation;
             // The remaining launch points are computed directly from their bones; both the shadow
             // pass and the main pass update them.
