@@ -613,7 +613,7 @@ namespace MultiTerrain.UI
                     _spriteBatch.Draw(_ammoIcon[(int)_sentinel.RightArm.WeaponType], _rightWeaponAmmoPosition, Color.Red);
 
                     _spriteBatch.DrawString(  _hudText,
-                                                percentageString((int)_sentinel.RightArm.ReloadPercentage()),
+                                                percentageString(_sentinel.RightArm.ReloadPercentage()),
                                                 _rightWeaponAmmoRechargePosition,
                                                 Color.Aquamarine);
                     
@@ -661,7 +661,7 @@ namespace MultiTerrain.UI
                     _spriteBatch.Draw(_ammoIcon[(int)_sentinel.LeftArm.WeaponType], _leftWeaponAmmoPosition, Color.Red);
 
                     _spriteBatch.DrawString(  _hudText,
-                                                percentageString((int)_sentinel.LeftArm.ReloadPercentage()),
+                                                percentageString(_sentinel.LeftArm.ReloadPercentage()),
                                                 _leftWeaponAmmoRechargePosition,
                                                 Color.Aquamarine);
                     
