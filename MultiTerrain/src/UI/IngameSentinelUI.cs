@@ -128,9 +128,9 @@ namespace MultiTerrain.UI
 
             _rightWeaponOverheatScaleOriginalPosition = _rightWeaponOverheatScalePosition;
 
-            _weaponIcon = new Texture2D[7];
-            _ammoIcon = new Texture2D[7];
-            for (int i = 0; i != 7; i++)
+            _weaponIcon = new Texture2D[(int)Render.Weapon.WeaponType.MAX];
+            _ammoIcon = new Texture2D[(int)Render.Weapon.WeaponType.MAX];
+            for (int i = 0; i != (int)Render.Weapon.WeaponType.MAX; i++)
             {
                 _weaponIcon[i] = content.Load<Texture2D>("textures/ui/weapon_icon" + i);
                 _ammoIcon[i] = content.Load<Texture2D>("textures/ui/weapon_ammo" + i);
@@ -208,7 +208,7 @@ namespace MultiTerrain.UI
             }
 
             
-            _inworldHUDIcon = new Texture2D[4];
+            _inworldHUDIcon = new Texture2D[(int)IngameHUDIconType.MAX];
             _inworldHUDIcon[(int)IngameHUDIconType.Waypoint] = content.Load<Texture2D>("textures/ui/blue_waypoint");
             _inworldHUDIcon[(int)IngameHUDIconType.Friend] = content.Load<Texture2D>("textures/ui/friend_waypoint");
             _inworldHUDIcon[(int)IngameHUDIconType.Enemy] = content.Load<Texture2D>("textures/ui/enemy_waypoint");
@@ -699,7 +699,7 @@ namespace MultiTerrain.UI
             _rightWeaponNone.Dispose();
             _leftWeaponOverheat.Dispose();
             _rightWeaponOverheat.Dispose();
-            for (int i = 0; i != 7; i++)
+            for (int i = 0; i != (int)Render.Weapon.WeaponType.MAX; i++)
             {
                 _weaponIcon[i].Dispose();
                 _ammoIcon[i].Dispose();
@@ -714,7 +714,7 @@ namespace MultiTerrain.UI
             _bearingDiagramTorso.Dispose();
             _healthTexture.Dispose();
             
-            for (int i = 0; i != 4; i++)
+            for (int i = 0; i != (int)IngameHUDIconType.MAX; i++)
             {
                 if(_inworldHUDIcon[i] != null)
                 {
