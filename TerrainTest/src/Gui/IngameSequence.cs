@@ -184,7 +184,7 @@ namespace TerrainTest.Gui
 
 			{
 				var vp = graphics.Viewport;
-				Mouse.SetPosition((int)(vp.Width/2),(int)(graphics.Viewport.Height/2));
+				Mouse.SetPosition(vp.Width/2,graphics.Viewport.Height/2);
 			}
 			_originalMouseState = Mouse.GetState();
 			_previousMouseState = Mouse.GetState();
@@ -891,8 +891,7 @@ namespace TerrainTest.Gui
 		{
 			_terrain = _simulation.Terrain;
 
-			var sentinelUI = _campaign.Simulation.LocalPlayerSentinel;
-			_sentinelUI = new MultiTerrain.UI.IngameSentinelUI (sentinelUI, _device, _sharedContent);
+			_sentinelUI = new MultiTerrain.UI.IngameSentinelUI (_campaign.Simulation.LocalPlayerSentinel, _device, _sharedContent);
 
 			_campaign.Simulation.LocalPlayerSentinel.ResetMouseState();
 			_campaign.Simulation.LocalPlayerSentinel.PlayerIndex = _sequencer.Player ();
