@@ -897,10 +897,10 @@ namespace TerrainTest.Gui
 			_campaign.Simulation.LocalPlayerSentinel.PlayerIndex = _sequencer.Player ();
 			
 			//audio stuff...
-			var volume = 0;
+			var startingStage = 0;
 			if (!String.IsNullOrEmpty(_voiceOverScript))
 			{
-				_voiceOverControl = new VoiceOverControl (_device, _terrain.Content, _simulation, _voiceOverScript, volume);
+				_voiceOverControl = new VoiceOverControl (_device, _terrain.Content, _simulation, _voiceOverScript, startingStage);
 				var safe = _device.Viewport.TitleSafeArea;
 				_microHelp = new MicroHelpControl (_device, _sharedContent, new Rectangle (safe.X, safe.Y, safe.Width, 2 * _smallFont.LineSpacing), null);
 				_microHelp.Font = _smallFont;
@@ -909,17 +909,17 @@ namespace TerrainTest.Gui
 			
 			SetCameraBasedOnSentinel ();
 
-			var viewportWidth = _device.Viewport.AspectRatio;
+			var aspectRatio = _device.Viewport.AspectRatio;
 
 			_projectionMatrixNoZoom = Matrix.CreatePerspectiveFieldOfView(
 				MathHelper.PiOver4,
-				viewportWidth,
+				aspectRatio,
 				1f,
 				2 * MathHelper.Max(_terrain.ScaledWidth, _terrain.ScaledLength));
 
 			_projectionMatrixNoZoomUpgradeControl = Matrix.CreatePerspectiveFieldOfView(
 				0.75f * MathHelper.PiOver4,
-				viewportWidth,
+				aspectRatio,
 				1f,
 				2 * MathHelper.Max(_terrain.ScaledWidth, _terrain.ScaledLength));
 
@@ -932,11 +932,11 @@ namespace TerrainTest.Gui
 		private void UpdateProjectionMatrix(float zoom)
 		{
 			var fov = MathHelper.Lerp(MathHelper.PiOver4, 0.1f, zoom);
-		    var viewportWidth = _device.Viewport.AspectRatio;
+		    var aspectRatio = _device.Viewport.AspectRatio;
 
 			_projectionMatrix = Matrix.CreatePerspectiveFieldOfView(
 				fov,
-				viewportWidth,
+				aspectRatio,
 				1f,
 				2 * MathHelper.Max(_terrain.ScaledWidth, _terrain.ScaledLength));
 			_terrain.ProjectionMatrix = _projectionMatrix;
@@ -1120,10 +1120,10 @@ namespace TerrainTest.Gui
 		
 		float ComputeGaussian(float n)
 		{
-			var ambient = _simulation.BloomSettings.BlurAmount;
+			var blurAmount = _simulation.BloomSettings.BlurAmount;
 
-			return (float)(1.0 / Math.Sqrt(2 * Math.PI * ambient) *
-			               Math.Exp(-(n * n) / (2 * ambient * ambient)));
+			return (float)(1.0 / Math.Sqrt(2 * Math.PI * blurAmount) *
+			               Math.Exp(-(n * n) / (2 * blurAmount * blurAmount)));
 		}
 
 		public bool Paused 
