@@ -174,7 +174,7 @@ namespace TerrainTest.Gui
                 _modeIcon[it] = content.Load<Texture2D>(string.Format("textures/controls/upgrade_mode_icon{0}", it));
 
             _selectionZone = new Texture2D[4];
-            for (int it = 0; it != (int)_selectionZone.Length; ++it)
+            for (int it = 0; it != _selectionZone.Length; ++it)
                 _selectionZone[it] = content.Load<Texture2D>(string.Format("textures/controls/upgrade_sentinel_zones{0}", it));
 
             _menuHighlight = content.Load<SoundEffect>("sounds/menu_highlight");
@@ -520,9 +520,9 @@ namespace TerrainTest.Gui
                 return true;
             return false;
         }
-        private bool keyJustPressed(Keys buttons)
+        private bool keyJustPressed(Keys key)
         {
-            if (_currentKeyState.IsKeyUp(buttons) && _previousKeyState.IsKeyDown(buttons))
+            if (_currentKeyState.IsKeyUp(key) && _previousKeyState.IsKeyDown(key))
                 return true;
             return false;
         }
@@ -764,8 +764,8 @@ namespace TerrainTest.Gui
                 _summaryComponents[it] = new List<MicroHelpControl.TextComponent>(10);
             }
             _maxMenulineSize = _font.MeasureString("Weapon 2:");
-            Vector2 StartPositionEffect = new Vector2(_bannerLocation.X, _bannerLocation.Y + (_maxMenulineSize.Y * 6));
-            Vector2 positionNext = StartPositionEffect;
+            Vector2 summaryStartPosition = new Vector2(_bannerLocation.X, _bannerLocation.Y + (_maxMenulineSize.Y * 6));
+            Vector2 positionNext = summaryStartPosition;
 
 
             _upgradeDisplayBasePosition = new Vector2(
@@ -778,17 +778,17 @@ namespace TerrainTest.Gui
             MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[0], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
             sb.Length = 0;
 
-            positionNext = StartPositionEffect;
+            positionNext = summaryStartPosition;
             BuildWeaponStringBuilder(sb, _sentinel.RightArm, ref _currentItem, 1);
             MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[1], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
             sb.Length = 0;
 
-            positionNext = StartPositionEffect;
+            positionNext = summaryStartPosition;
             BuildTorsoStringBuilder(sb);
             MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[2], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
             sb.Length = 0;
 
-            positionNext = StartPositionEffect;
+            positionNext = summaryStartPosition;
             BuildDriveStringBuilder(sb);
             MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[3], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
         }
@@ -894,10 +894,10 @@ namespace TerrainTest.Gui
 
             if (_sentinel != null && !_sentinel.isDead())
             {
-                bool savedActive = _sentinel.Renderable.IsVisible;
+                bool savedVisible = _sentinel.Renderable.IsVisible;
                 _sentinel.Renderable.IsVisible = true;
                 _sentinel.Renderable.Draw(_device, gameTime, view, projection, lightViewProjection, false);
-                _sentinel.Renderable.IsVisible = savedActive;
+                _sentinel.Renderable.IsVisible = savedVisible;
             }
             _device.SetRenderTarget(null);
         }
