@@ -182,8 +182,7 @@ namespace TerrainTest.Gui
       /// <returns>itself</returns>
       public IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous)
       {
-         IGuiControl theControl = this;
-         return theControl;
+         return this;
       }
 
 
@@ -204,10 +203,10 @@ namespace TerrainTest.Gui
          return false;
       }
 
-      private bool keyJustPressed(Microsoft.Xna.Framework.Input.Keys buttons)
+      private bool keyJustPressed(Microsoft.Xna.Framework.Input.Keys key)
       {
          PlayerIndex p;
-         if (_inputState.IsKeyPressed(buttons, null, out p))
+         if (_inputState.IsKeyPressed(key, null, out p))
          {
             return true;
          }
