@@ -390,7 +390,7 @@ namespace TerrainTest.Gui
         /// write the blended pose into the ref arguments. fixPosition takes priority over
         /// SetThenFollow movement.
         /// </summary>
-        internal bool ManipulateCamera(GameTime gameTime, ref VoiceOverSettings.CameraType _cameraType, ref Vector3 cameraPosition, ref float leftrightRot, ref float updownRot) {
+        internal bool ManipulateCamera(GameTime gameTime, ref VoiceOverSettings.CameraType cameraType, ref Vector3 cameraPosition, ref float leftrightRot, ref float updownRot) {
             bool toReturn = false;
 
             if (_stage < _settings.Script.Count) {
@@ -400,7 +400,7 @@ namespace TerrainTest.Gui
                     if (elem != null) {
                         toReturn = true;
 
-                        _cameraType = elem.Type;
+                        cameraType = elem.Type;
 
                         MultiTerrain.Log.Actor targetActor = _simulation.MatchingActorByName(elem.TargetActor);
                         
