@@ -433,8 +433,8 @@ namespace TerrainTest.Gui
 		{
 			var stringSize = this._font.MeasureString("Wj");
 
-			Vector2 termXY = new Vector2(_targetBackground.X + 64, _targetBackground.Top + 32);
-			this._bannerLocation = new Vector2(termXY.X, termXY.Y);
+			Vector2 topLeft = new Vector2(_targetBackground.X + 64, _targetBackground.Top + 32);
+			this._bannerLocation = new Vector2(topLeft.X, topLeft.Y);
 			this._iconLocation = new Vector2(_bannerLocation.X, _bannerLocation.Y + stringSize.Y * 1.5f);
 		}
 
