@@ -74,12 +74,12 @@ namespace TerrainTest.Log
 			}
 		}
 
-		public MenuSettings.FlowControl setMapOnSettings(string p, ContentManager content, SaveGameData sgd)
+		public MenuSettings.FlowControl flowForMapSettings(string mapSettings, ContentManager content, SaveGameData sgd)
 		{
 			MenuSettings.FlowControl flow = MenuSettings.FlowControl.Sequence_Max;
             foreach (CampaignSettings.MapDefinition map in _settings.Maps)
             {
-				if (map.Settings == p)
+				if (map.Settings == mapSettings)
                 {
 					flow = map.Flow;
 					break;
@@ -112,7 +112,7 @@ namespace TerrainTest.Log
 			_flow = MenuSettings.FlowControl.Menu_Main;
 			_campaign = new Campaign(_saveGameData.CampaignSettings, content, game);
 			//set flow from map
-			_flow = _campaign.setMapOnSettings(_saveGameData.MapSettings, content, _saveGameData);
+			_flow = _campaign.flowForMapSettings(_saveGameData.MapSettings, content, _saveGameData);
 
 			foreach (string s in _saveGameData.SetVariablesToTrue)
 			{
