@@ -105,29 +105,29 @@ namespace TerrainTest.Log
 			return _settings.WantsAutoSave;
         }
 
-		public static void loadSavedGameCampaign(ContentManager content, SaveGameData _saveGameData, out Campaign _campaign, out MenuSettings.FlowControl _flow, Microsoft.Xna.Framework.Game game)
+		public static void loadSavedGameCampaign(ContentManager content, SaveGameData saveGameData, out Campaign campaign, out MenuSettings.FlowControl flow, Microsoft.Xna.Framework.Game game)
 		{
 			//load the campaign
-			_campaign = null;
-			_flow = MenuSettings.FlowControl.Menu_Main;
-			_campaign = new Campaign(_saveGameData.CampaignSettings, content, game);
+			campaign = null;
+			flow = MenuSettings.FlowControl.Menu_Main;
+			campaign = new Campaign(saveGameData.CampaignSettings, content, game);
 			//set flow from map
-			_flow = _campaign.flowForMapSettings(_saveGameData.MapSettings, content, _saveGameData);
+			flow = campaign.flowForMapSettings(saveGameData.MapSettings, content, saveGameData);
 
-			foreach (string s in _saveGameData.SetVariablesToTrue)
+			foreach (string s in saveGameData.SetVariablesToTrue)
 			{
 				StorageManager.Instance().setGlobalVariable(s, true);
 			}
-			foreach (string s in _saveGameData.SetVariablesToFalse)
+			foreach (string s in saveGameData.SetVariablesToFalse)
 			{
 				StorageManager.Instance().setGlobalVariable(s, false);
 			}
-			foreach (KeyValuePair<string, int> pair in (Dictionary<string, int>)_saveGameData.SetIntegerVariableValues)
+			foreach (KeyValuePair<string, int> pair in (Dictionary<string, int>)saveGameData.SetIntegerVariableValues)
 			{
 				StorageManager.Instance().setGlobalIntegerVariable(pair.Key, pair.Value);
 			}
-			_campaign._overrideForActorWithName = _saveGameData.CurrentSentinelName;
-			_campaign._overrideSentinelDefinition = _saveGameData.CurrentSentinel.DeepCopy();
+			campaign._overrideForActorWithName = saveGameData.CurrentSentinelName;
+			campaign._overrideSentinelDefinition = saveGameData.CurrentSentinel.DeepCopy();
 
 		}
 
