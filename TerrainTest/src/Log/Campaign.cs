@@ -122,7 +122,7 @@ namespace TerrainTest.Log
 			{
 				StorageManager.Instance().setGlobalVariable(s, false);
 			}
-			foreach (KeyValuePair<string, int> pair in (Dictionary<string, int>)saveGameData.SetIntegerVariableValues)
+			foreach (KeyValuePair<string, int> pair in saveGameData.SetIntegerVariableValues)
 			{
 				StorageManager.Instance().setGlobalIntegerVariable(pair.Key, pair.Value);
 			}
