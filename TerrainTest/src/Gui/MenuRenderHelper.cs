@@ -386,7 +386,7 @@ namespace TerrainTest.Gui
 				position.Y+= size.Y;
 			}
 			
-            int particleIndex = -1;
+            int highlightedGraphic = -1;
 			for (int n = 0; n != _settings.Option.Count; ++n)
 			{
 				Vector2 size = _font.MeasureString(_settings.Option[n].Text);
@@ -427,7 +427,7 @@ namespace TerrainTest.Gui
 
                     // Remembers which extra graphic the selected option highlights, for the loop
                     // below.
-                    particleIndex = _settings.Option[n].HighlightMenuExtraGraphic;
+                    highlightedGraphic = _settings.Option[n].HighlightMenuExtraGraphic;
 
                     // Only the selected row's emitter is moved there and drawn; Update still
                     // advances all of them.
@@ -468,7 +468,7 @@ namespace TerrainTest.Gui
                     // one-pixel black shadow. It then pulses: Inflate grows each side by sin(time)
                     // times an eighth of its size, so a 200-wide picture ranges from 150 to 250
                     // wide. The label uses the rectangle before inflation.
-                    if (particleIndex == n)
+                    if (highlightedGraphic == n)
                     {
                         float sin = (float)Math.Sin(gameTime.TotalGameTime.TotalSeconds);
 					    nuColour = Color.Red;
