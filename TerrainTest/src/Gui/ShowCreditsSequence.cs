@@ -147,16 +147,16 @@ namespace TerrainTest.Gui
             return Color.Lerp(_targetColours[_currentColour], _targetColours[_targetColour], _blend);
         }
 		
-		public void Draw (Microsoft.Xna.Framework.GameTime gameTime, Microsoft.Xna.Framework.Graphics.SpriteBatch _spriteBatch)
+		public void Draw (Microsoft.Xna.Framework.GameTime gameTime, Microsoft.Xna.Framework.Graphics.SpriteBatch spriteBatch)
 		{
             _device.Clear(GetBackColor()); 
-            _spriteBatch.DrawString(_spriteLineFont, "www.tomlingames.example", new Vector2(100f, 100f), Color.White);
-            _spriteBatch.Draw(_tomlingamesQR, new Vector2(100f, 140f), Color.White);
+            spriteBatch.DrawString(_spriteLineFont, "www.tomlingames.example", new Vector2(100f, 100f), Color.White);
+            spriteBatch.Draw(_tomlingamesQR, new Vector2(100f, 140f), Color.White);
             foreach (CreditItem item in _credits)
             {
-                _spriteBatch.DrawString(item.IsTitle ? _spriteTitleFont : _spriteLineFont, item.Text, item.Location, Color.White);
+                spriteBatch.DrawString(item.IsTitle ? _spriteTitleFont : _spriteLineFont, item.Text, item.Location, Color.White);
                 if (item.Texture != null)
-                    _spriteBatch.Draw(item.Texture, item.TextureLocation, Color.White);
+                    spriteBatch.Draw(item.Texture, item.TextureLocation, Color.White);
                 item.Location.Y -= .5F;
                 item.TextureLocation.Y -= .5F;
             }
