@@ -182,9 +182,9 @@ namespace TerrainTest.Gui
 		{
 			return gps.IsButtonUp (buttons) && _previous.IsButtonDown (buttons);
 		}
-        private bool keyJustPressed(KeyboardState gps, Keys buttons)
+        private bool keyJustPressed(KeyboardState keyState, Keys keys)
         {
-            return gps.IsKeyUp(buttons) && _previousKeysState.IsKeyDown(buttons);
+            return keyState.IsKeyUp(keys) && _previousKeysState.IsKeyDown(keys);
         }
 
 		public bool Update (GameTime gameTime)
