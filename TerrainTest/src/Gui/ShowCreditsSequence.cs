@@ -232,7 +232,7 @@ namespace TerrainTest.Gui
 
         private void AddCreditItem(string p, bool isTitle)
         {
-            CreditItem title = new CreditItem()
+            CreditItem item = new CreditItem()
             {
                 IsTitle = isTitle,
                 Text = p,
@@ -243,15 +243,15 @@ namespace TerrainTest.Gui
                 size = _spriteTitleFont.MeasureString(p);
             else
                 size = _spriteLineFont.MeasureString(p);
-            title.StartingLocation = title.Location = new Vector2((_leftX - size.X) / 2, _currentLocation);
+            item.StartingLocation = item.Location = new Vector2((_leftX - size.X) / 2, _currentLocation);
             _currentLocation += (int)size.Y;
             
-            _credits.Add(title);
+            _credits.Add(item);
         }
 
         private void AddCreditItemWithTexture(string p, bool isTitle, Texture2D texture)
         {
-            CreditItem title = new CreditItem()
+            CreditItem item = new CreditItem()
             {
                 IsTitle = isTitle,
                 Text = p,
@@ -266,11 +266,11 @@ namespace TerrainTest.Gui
             size.X += texture.Width * 1.5f;
             if (size.Y < texture.Height)
                 size.Y = texture.Height;
-            title.StartingLocation = title.Location = new Vector2((_leftX- size.X) / 2, _currentLocation);
-            title.TextureLocation = new Vector2(title.StartingLocation.X + textSize.X + texture.Width * .25f, _currentLocation);
+            item.StartingLocation = item.Location = new Vector2((_leftX- size.X) / 2, _currentLocation);
+            item.TextureLocation = new Vector2(item.StartingLocation.X + textSize.X + texture.Width * .25f, _currentLocation);
             _currentLocation += (int)size.Y;
 
-            _credits.Add(title);
+            _credits.Add(item);
         }
 
         private void SetNewTargetColour()
