@@ -72,16 +72,16 @@ namespace TerrainTest.Gui
 		{
 			var attributes = Assembly.GetCallingAssembly().GetCustomAttributes(true);
 			_versionInfo = Assembly.GetCallingAssembly().GetName().Name + " " +  Assembly.GetCallingAssembly().GetName().Version;
-			foreach(var attributeSet in attributes)
+			foreach(var attribute in attributes)
 			{
-				if(attributeSet is AssemblyCopyrightAttribute)
+				if(attribute is AssemblyCopyrightAttribute)
 				{
-					_copyrightInfo = (attributeSet as AssemblyCopyrightAttribute).Copyright;	
+					_copyrightInfo = (attribute as AssemblyCopyrightAttribute).Copyright;	
 				}
 				
-				if(attributeSet is AssemblyTitleAttribute)
+				if(attribute is AssemblyTitleAttribute)
 				{
-					_versionInfo = (attributeSet as AssemblyTitleAttribute).Title + " " +  Assembly.GetCallingAssembly().GetName().Version;
+					_versionInfo = (attribute as AssemblyTitleAttribute).Title + " " +  Assembly.GetCallingAssembly().GetName().Version;
 				}
 			}
 		
