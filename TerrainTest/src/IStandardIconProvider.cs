@@ -13,7 +13,7 @@ namespace TerrainTest
     {
         /// <summary>
         /// Adds the textures to dictionary, with registered Name as Key.
-        /// Note: No duplicate names allowed, of course, last dupplicate name found will be taken
+        /// Note: No duplicate names allowed, of course, last duplicate name found will be taken
         /// </summary>
         /// <param name="content">the content manager to load the textures</param>
         /// <param name="icons">Collection to add new entries to</param>

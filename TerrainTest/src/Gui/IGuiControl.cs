@@ -35,7 +35,7 @@ namespace TerrainTest.Gui
         /// <summary>
         /// control an element gets activated. cameFrom is the previous active control, however
         /// it is possible, that the cameFrom element is not the strongly related previous control
-        /// but instead an arbitrary vaue is taken from a "brute force" algorithm
+        /// but instead an arbitrary value is taken from a "brute force" algorithm
         /// knowing this, it is up to the control to remember the last related known control, 
         /// which it can remember by means of setting them as property in this method and use them next time to 
         /// find the last active control
@@ -48,7 +48,7 @@ namespace TerrainTest.Gui
         /// When a movement is detected which does not belong to this control any more (for example the control has
         /// reached its margins but the user has pressed "forward" (up on game pad) then the control must answer
         /// with a null value
-        /// in case no sufficient movement occured, the control can decide to return itself
+        /// in case no sufficient movement occurred, the control can decide to return itself
         /// the control can also answer with the "nextObject" which is a new object requested to receive the focus next time.
         /// </summary>
         IGuiControl ProcessGamePadState(GameTime gameTime, GamePadState current, GamePadState previous);
@@ -81,7 +81,7 @@ namespace TerrainTest.Gui
 
         /// <summary>
         /// Indicates that a button on the game pad has been pressed.
-        /// the control can react on this event by bhanging its status
+        /// the control can react on this event by changing its status
         /// </summary>
         void BeNotifiedButtonJustPressed(Buttons buttons, GameTime gameTime);
 
