@@ -892,7 +892,7 @@ namespace MultiTerrain.Log
                         SimpleModel sm = actor.Renderable as SimpleModel;
                         if (sm != null)
                         {
-                            sm.SetRaterizerState(rasterState);
+                            sm.SetRasterizerState(rasterState);
                         }
                     }
                     else
@@ -918,7 +918,7 @@ namespace MultiTerrain.Log
                         SimpleModel sm = actor.Renderable as SimpleModel;
                         if (sm != null)
                         {
-                            sm.SetRaterizerState(rasterState);
+                            sm.SetRasterizerState(rasterState);
                         }
                     }
                     else

@@ -40,7 +40,7 @@ namespace MultiTerrain.Render
         private List<Texture2D> _textures = new List<Texture2D>(10);
         /// <summary>
         /// Culls back faces under XNA's default counter-clockwise winding. SetCullingToNone and
-        /// SetRaterizerState change this for this model only, since DoDraw restores the device
+        /// SetRasterizerState change this for this model only, since DoDraw restores the device
         /// state afterwards.
         /// </summary>
         private RasterizerState _rasterizerState = RasterizerState.CullCounterClockwise;
@@ -55,7 +55,7 @@ namespace MultiTerrain.Render
         /// Saves one previous state for ClearRasterizerState to return to, so with nested calls
         /// only the last saved state is kept.
         /// </summary>
-        public void SetRaterizerState(RasterizerState newState)
+        public void SetRasterizerState(RasterizerState newState)
         {
             this._originalRasterizerState = this._rasterizerState;
             this._rasterizerState = newState;
