@@ -292,7 +292,7 @@ namespace TerrainTest.Gui
          _summaryComponents = new List<MicroHelpControl.TextComponent>(10);
          string tempSummary = string.Format("{0} wins!\n\n", _simulation.Winner.Colour.ToString());
 
-         MicroHelpControl.componentiseText(tempSummary, _font, ref _summaryComponents, ref _bannerLocation, _icons, MicroHelpControl.Justifification.Left);
+         MicroHelpControl.componentiseText(tempSummary, _font, ref _summaryComponents, ref _bannerLocation, _icons, MicroHelpControl.Justification.Left);
          _iconLocation.Y = _summaryComponents.Last()._position.Y + _font.MeasureString("Wj").Y * 1.5f;
          _currentSelection = 0;
          _mode = Mode.SelectPiece;

@@ -423,7 +423,7 @@ namespace TerrainTest.Gui
 			setupSecondaryCoordinates();
 			_summaryComponents = new List<MicroHelpControl.TextComponent>(10);
 			string text = "Choose from the following options";
-			MicroHelpControl.componentiseText(text, _font, ref _summaryComponents, ref _bannerLocation, this._icons, MicroHelpControl.Justifification.Left);
+			MicroHelpControl.componentiseText(text, _font, ref _summaryComponents, ref _bannerLocation, this._icons, MicroHelpControl.Justification.Left);
 			_iconLocation.Y = _summaryComponents.Last()._position.Y + _font.MeasureString("Wj").Y * 1.5f;
 			this._mode = Mode.ReturnToGame;
 			setTextOnMode(null);

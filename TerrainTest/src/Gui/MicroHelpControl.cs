@@ -117,7 +117,7 @@ namespace TerrainTest.Gui
             _textPosition2.X = _xmax;
             _textPosition2.Y = _microhelpbackgroundRect.Y;
 
-            componentiseText(text, _font, ref _components2, ref _textPosition2, _icons, Justifification.Right);
+            componentiseText(text, _font, ref _components2, ref _textPosition2, _icons, Justification.Right);
 
             foreach (TextComponent tc in _components2)
                 tc._position.Y += _lineHeightOffset;
@@ -134,12 +134,12 @@ namespace TerrainTest.Gui
             _textPosition.X = _xmax;
             _textPosition.Y = _microhelpbackgroundRect.Y;
 
-            componentiseText(text, _font, ref _components, ref _textPosition, _icons, Justifification.Right);
+            componentiseText(text, _font, ref _components, ref _textPosition, _icons, Justification.Right);
 
         }
 
         public static void componentiseText(string text, SpriteFont font, ref List<TextComponent> components, ref Vector2 startPosition,
-            Dictionary<string, Texture2D> icons, Justifification justify)
+            Dictionary<string, Texture2D> icons, Justification justify)
         {
             Vector2 lineLength = font.MeasureString(text);
             Vector2 position = startPosition;
@@ -163,12 +163,12 @@ namespace TerrainTest.Gui
 
                     switch (justify)
                     {
-                        case Justifification.Left:
+                        case Justification.Left:
                             position.X = startPosition.X;
                             break;
 
-                        case Justifification.Right:
-                        case Justifification.Centre:
+                        case Justification.Right:
+                        case Justification.Centre:
                             position.X = startPosition.X - lineLength.X;
                             break;
 
@@ -318,7 +318,7 @@ namespace TerrainTest.Gui
 
                     switch (justify)
                     {
-                        case Justifification.Right:
+                        case Justification.Right:
                             float xHack = lineLength.X - xtotal;
                             foreach (TextComponent tc in lineComponents)
                             {
@@ -326,7 +326,7 @@ namespace TerrainTest.Gui
                                 components.Add(tc);
                             }
                             break;
-                        case Justifification.Centre:
+                        case Justification.Centre:
                             float xHack2 = (lineLength.X - xtotal) + xtotal / 2;
                             foreach (TextComponent tc in lineComponents)
                             {
@@ -334,7 +334,7 @@ namespace TerrainTest.Gui
                                 components.Add(tc);
                             }
                             break;
-                        case Justifification.Left:
+                        case Justification.Left:
                             foreach (TextComponent tc in lineComponents)
                             {
                                 components.Add(tc);
@@ -589,7 +589,7 @@ namespace TerrainTest.Gui
             }
         }
 
-        public enum Justifification
+        public enum Justification
         {
             Left,
             Right,

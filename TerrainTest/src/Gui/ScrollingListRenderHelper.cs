@@ -126,14 +126,14 @@ namespace TerrainTest.Gui
                   MicroHelpControl.componentiseText(
                      string.Format("(Autosave) Campaign: {0} Just beaten Map: {1}\nSaved: {2} {3}",
                      asg.CampaignSettings.Split(new char[]{'/'}).Last(), asg.MapSettings.Split(new char[]{'/'}).Last(), asg.SaveTime.ToLongDateString(), asg.SaveTime.ToLongTimeString()),
-                     _font, ref lineComponents, ref tempPos, _icons, MicroHelpControl.Justifification.Left);
+                     _font, ref lineComponents, ref tempPos, _icons, MicroHelpControl.Justification.Left);
                }
                else
                {
                   MicroHelpControl.componentiseText(
                      string.Format("Campaign: {0} Map: {1} Turn: {4}\nSaved: {2} {3}",
                      asg.CampaignSettings.Split(new char[] { '/' }).Last(), asg.MapSettings.Split(new char[] { '/' }).Last(), asg.SaveTime.ToLongDateString(), asg.SaveTime.ToLongTimeString(), asg.TurnCount),
-                     _font, ref lineComponents, ref tempPos, _icons, MicroHelpControl.Justifification.Left);
+                     _font, ref lineComponents, ref tempPos, _icons, MicroHelpControl.Justification.Left);
                }
                _textComponents.Add(lineComponents);
                tempPos.Y += yGap;

@@ -644,7 +644,7 @@ namespace TerrainTest.Gui
             int money = MultiTerrain.Log.StorageManager.Instance().globalIntegerVariable("BuildPoints");
             Vector2 position = new Vector2(_titleLocation.X, _titleLocation.Y + (_modeIcon[0].Height / 2));
             string str = string.Format("Build points available|(Gold)|{0}", money);
-            MicroHelpControl.componentiseText(str, _font, ref _buildPointsComponents, ref position, _icons, MicroHelpControl.Justifification.Left);
+            MicroHelpControl.componentiseText(str, _font, ref _buildPointsComponents, ref position, _icons, MicroHelpControl.Justification.Left);
         }
 
         private void loadCurrentItemModels()
@@ -775,22 +775,22 @@ namespace TerrainTest.Gui
             StringBuilder sb = new StringBuilder(256, 512);
             
             BuildWeaponStringBuilder(sb, _sentinel.LeftArm, ref _currentItem, 0);
-            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[0], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
+            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[0], ref positionNext, _icons, MicroHelpControl.Justification.Left);
             sb.Length = 0;
 
             positionNext = summaryStartPosition;
             BuildWeaponStringBuilder(sb, _sentinel.RightArm, ref _currentItem, 1);
-            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[1], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
+            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[1], ref positionNext, _icons, MicroHelpControl.Justification.Left);
             sb.Length = 0;
 
             positionNext = summaryStartPosition;
             BuildTorsoStringBuilder(sb);
-            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[2], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
+            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[2], ref positionNext, _icons, MicroHelpControl.Justification.Left);
             sb.Length = 0;
 
             positionNext = summaryStartPosition;
             BuildDriveStringBuilder(sb);
-            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[3], ref positionNext, _icons, MicroHelpControl.Justifification.Left);
+            MicroHelpControl.componentiseText(sb.ToString(), _font, ref _summaryComponents[3], ref positionNext, _icons, MicroHelpControl.Justification.Left);
         }
 
         private void BuildWeaponStringBuilder(StringBuilder sb, LogWeapon logWeapon, ref List<ResearchTree.ResearchItem> item, int index)
